@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows.Forms;
+using System.IO;
+using System.Threading;
+using System.Management.Automation;
+using System.ServiceProcess;
+using System.Web;
+using System.Net;
+using Microsoft;
+using Microsoft.EnterpriseManagement;
+using Microsoft.EnterpriseManagement.Common;
+using Microsoft.EnterpriseManagement.Configuration;
+using Microsoft.EnterpriseManagement.Security;
+using Microsoft.EnterpriseManagement.Subscriptions;
+using Microsoft.EnterpriseManagement.Monitoring;
+using Microsoft.Win32;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+using System.Security.Cryptography.X509Certificates;
+
+namespace SSM_SCOM_Connector_Service
+{
+    public partial class dlgMain : Form
+    {
+        static int Get_Events(string ip, string HostOID)
+        {
+            string strUserName = "";
+            string strPassword = "";
+            foreach (ListViewItem lvi in lvSSMBuffer.Items)
+            {
+                if (lvi.SubItems[0].Text.Equals(ip))
+                {
+                    strUserName = lvi.SubItems[1].Text;
+                    strPassword = lvi.SubItems[2].Text;
+                }
+            }
+            var postData = "grant_type=client_credentials";
+            postData += "&username=" + strUserName;
+            postData += "&password=" + strPassword;
+
+            var data = Encoding.ASCII.GetBytes(postData);
+            var request = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/oauth/token");
+
+            String encoded = System.Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(strUserName + ":" + EldetoUtility.AEScrypto.Decrypt(strPassword)));
+            request.Method = "POST";
+            request.Headers["Authorization"] = "Basic " + encoded;
+            request.ContentType = "application/x-www-form-urlencoded";
+            request.ContentLength = data.Length;
+            request.Timeout = 5000;
+            string accessToken = null;
+
+            try
+            {
+                request.GetRequestStream().Write(data, 0, data.Length);
+                var response_data = request.GetResponse() as HttpWebResponse;
+                if (response_data.StatusCode == System.Net.HttpStatusCode.OK)
+                {
+                    var responseString = new StreamReader(response_data.GetResponseStream()).ReadToEnd();
+                    JavaScriptSerializer serializer = new JavaScriptSerializer();
+                    Dictionary<string, dynamic> jsonObject = serializer.Deserialize<Dictionary<string, dynamic>>(responseString);
+                    accessToken = jsonObject["access_token"];
+                }
+                else
+                    return -1;
+            }
+            catch (System.Net.WebException ex)
+            {
+                var resp = ex.Response;
+
+                return -1;
+            }
+            WebRequest myWebRequest_events = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/Hosts/"+HostOID+"/Events?access_token=" + accessToken);
+            myWebRequest_events.Method = "GET";
+            myWebRequest_events.Timeout = 5000;
+            try
+            {
+                HttpWebResponse response_events = myWebRequest_events.GetResponse() as HttpWebResponse;
+                if (response_events.StatusCode == System.Net.HttpStatusCode.OK)
+                {
+                    var responseString_events = new StreamReader(response_events.GetResponseStream()).ReadToEnd();
+                    JavaScriptSerializer serializer_events = new JavaScriptSerializer();
+                    Dictionary<string, dynamic> jsonObject_events = serializer_events.Deserialize<Dictionary<string, dynamic>>(responseString_events);
+                    foreach (var d in jsonObject_events["data"])
+                    {
+                        ListViewItem listviewItem = new ListViewItem(ip + "/" + HostOID);
+                        listviewItem.SubItems.Add(d["EventOID"].ToString());
+                        listviewItem.SubItems.Add(d["TargetOID"].ToString());
+                        listviewItem.SubItems.Add(d["Type"].ToString());
+                        listviewItem.SubItems.Add(d["Severity"].ToString());
+                        listviewItem.SubItems.Add(d["Message"].ToString());
+                        listviewItem.SubItems.Add(d["Time"].ToString());
+                        lvEventBuffer.Items.Add(listviewItem);
+                    }
+                    return jsonObject_events["data"].Count;
+                }
+                return -1;
+            }
+            catch (Exception ex)
+            {
+                GALNOVIK.writeResultToFile("http "+ex.Message.ToString(), true);
+                return -1;
+            }
+
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.EnterpriseManagement.Configuration;
+using Microsoft.EnterpriseManagement.Monitoring;
+using Microsoft.EnterpriseManagement.Common;
+using Microsoft.EnterpriseManagement.Subscriptions;
+using Microsoft.EnterpriseManagement.Administration;
+using System.IO;
+using System.Web.Script.Serialization;
+
+namespace SSM_SCOM_Connector_Service
+{
+    public partial class dlgMain : Form
+    {
+        static int Get_Services(string ip, string HostOID)
+        {
+            //Get User name and Password
+            string username = "";
+            string password = "";
+            foreach (ListViewItem item in lvSSMBuffer.Items)
+            {
+                if (item.SubItems[0].Text.Equals(ip))
+                {
+                    username = item.SubItems[1].Text;
+                    password = item.SubItems[2].Text;
+                }
+            }
+          
+            string post_data = "grant_type=client_credentials&username=" + username + "&password=" + password;
+            byte[] bytes = new ASCIIEncoding().GetBytes(post_data);
+
+            WebRequest request = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/oauth/token");
+
+            request.Method = "POST";
+
+            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(username + ":" + EldetoUtility.AEScrypto.Decrypt(password)));
+
+            request.ContentType = "application/x-www-form-urlencoded";
+
+            request.ContentLength = bytes.Length;
+
+            request.Timeout = 5000;
+
+            string token;
+
+            try
+            {
+                request.GetRequestStream().Write(bytes, 0, bytes.Length);
+
+                HttpWebResponse resp_Token = request.GetResponse() as HttpWebResponse;
+
+                if (resp_Token.StatusCode == HttpStatusCode.OK)
+                {
+                    string result_Token = new StreamReader(resp_Token.GetResponseStream()).ReadToEnd();
+                    JavaScriptSerializer js_Token = new JavaScriptSerializer();
+                    Dictionary<string, dynamic> table_Token = js_Token.Deserialize<Dictionary<string, dynamic>>(result_Token);
+                    token = table_Token["access_token"];
+                }
+                else
+                    return -1;
+            }
+            catch (WebException)
+            {
+                return -1;
+            }
+
+            //GET method for getting the services of the host
+            WebRequest request_GETHosts = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/Hosts/" + HostOID + "/Services?access_token=" + token);
+
+            request_GETHosts.Method = "GET";
+
+            request_GETHosts.Timeout = 5000;
+
+            try
+            {
+                HttpWebResponse resp_Hosts = request_GETHosts.GetResponse() as HttpWebResponse;
+
+                if (resp_Hosts.StatusCode == HttpStatusCode.OK)
+                {
+
+                    string result_Hosts = new StreamReader(resp_Hosts.GetResponseStream()).ReadToEnd();
+
+                    JavaScriptSerializer js_Hosts = new JavaScriptSerializer();
+
+                    Dictionary<string, dynamic> table_Hosts = js_Hosts.Deserialize<Dictionary<string, dynamic>>(result_Hosts);
+
+                    foreach (var size in table_Hosts["data"])
+                    {
+                        ListViewItem item = new ListViewItem(ip);
+                        item.SubItems.Add(size["Status"].ToString());
+                        item.SubItems.Add(size["ServiceName"].ToString());
+                        item.SubItems.Add(size["HostName"].ToString());
+                        item.SubItems.Add(size["LastCheck"].ToString());
+                        item.SubItems.Add(size["ServiceOID"].ToString());
+                        item.SubItems.Add(size["StatusInformation"].ToString());    //StatusInformation
+                        item.SubItems.Add(size["StateType"].ToString());    //StateType
+                        item.SubItems.Add(size["HostOID"].ToString());  //HostOID
+                        item.SubItems.Add(size["HostAddress"].ToString());  //HostAddress
+                        lvServiceBuffer.Items.Add(item);
+                    }
+
+                    return table_Hosts["data"].Count;
+                }
+                else
+                    return -1;
+            }
+            catch (Exception ex)
+            {
+                SMCSSCS.writeResultToFile("http " + ex.Message.ToString(), true);
+                return -1;
+            }
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Web.Script.Serialization;
+using System.Management.Automation;
+using System.Windows.Forms;
+
+namespace ZalriLio
+{
+    [Cmdlet(VerbsCommon.Get, "BmcCfg" ) ]
+    public class Get_BmcCfg : RestClient
+    {
+        [Parameter(Position = 1, Mandatory = true)]
+        public string HostOID;
+        
+        protected override void ProcessRecord()
+        {
+            string filename = "";
+
+            dlgExportBmcCfg d = new dlgExportBmcCfg();
+            string Install_Dir = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
+            string init_filename = String.Format("BmcCfg_{0}.txt", HostOID);
+            string init_path = Path.Combine(Install_Dir, @"exports\");
+            init_filename = Path.Combine(init_path, init_filename);
+            d.Filename = init_filename;
+            d.Path = init_path;
+            if (d.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                filename = d.Filename;
+            }
+            else
+            {
+                Console.WriteLine("User Canceled ");
+                return;
+            }
+            base.ProcessRecord();
+
+            this.Token = this.oauth2_gettoken();
+            if (Token.Equals(""))
+            {
+                string jStr = "NG";
+                this.WriteObject(jStr, true);
+                return;
+            }
+
+            string locationURL = "";
+            string resultURL = "";
+            HttpWebResponse resp;
+
+            WebRequest request = WebRequest.Create("http://" + this.IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BmcCfg?access_token=" + Token);
+            request.Method = "GET";
+            request.Timeout = 5000;
+            try
+            {
+                resp = request.GetResponse() as HttpWebResponse;
+
+                if (resp.StatusCode == HttpStatusCode.Accepted)
+                {
+                    string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+
+                    JavaScriptSerializer serializer = new JavaScriptSerializer();
+                    dynamic jsonResult = serializer.Deserialize<object>(responseString);
+                    locationURL = jsonResult["data"]["location"];
+                    resultURL = jsonResult["data"]["resultURL"][0];
+                }
+                else
+                {
+                    string jStr = "NG";
+                    this.WriteObject(jStr, true);
+                    return;
+                }
+            }
+
+            catch (WebException exc)
+            {
+                var resp2 = exc.Response;
+                string jStr = "NG";
+                this.WriteObject(jStr, true);
+                return;
+            }
+
+            string status = "";
+            while (status != "FINISHED")
+            {
+                request = WebRequest.Create(locationURL + "?access_token=" + Token);
+                request.Method = "GET";
+                request.Timeout = 5000;
+                try
+                {
+                    resp = request.GetResponse() as HttpWebResponse;
+
+                    if (resp.StatusCode == HttpStatusCode.OK)
+                    {
+                        string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        dynamic jsonResult = serializer.Deserialize<object>(responseString);
+                        status = jsonResult["data"]["status"];
+                    }
+                    else
+                    {
+                        string jStr = "NG";
+                        this.WriteObject(jStr, true);
+                    }
+                }
+
+                catch (WebException exc)
+                {
+                    var resp2 = exc.Response;
+                    string jStr = "NG";
+                    this.WriteObject(jStr, true);
+                    return;
+                }
+
+                System.Threading.Thread.Sleep(2000);
+            }
+
+            request = WebRequest.Create(resultURL + "?access_token=" + Token);
+            request.Method = "GET";
+            request.Timeout = 5000;
+            try
+            {
+                resp = request.GetResponse() as HttpWebResponse;
+
+                if (resp.StatusCode == HttpStatusCode.OK)
+                {
+                    string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                    File.WriteAllText(filename, responseString);
+                    this.WriteObject(responseString, true);
+                }
+                else
+                {
+                    string jStr = "NG";
+                    this.WriteObject(jStr, true);
+                }
+            }
+
+            catch (WebException exc)
+            {
+                var resp2 = exc.Response;
+                string jStr = "NG";
+                this.WriteObject(jStr, true);
+            }
+        }
+
+    }
+
+}

@@ -1,0 +1,14 @@
+using System.Management.Automation;
+
+namespace ZalriLio
+{
+    [Cmdlet(VerbsCommon.Get, "Edit_SSM_Servers")]
+    public class Get_Edit_SSM_Servers : PSCmdlet
+    {
+        protected override void ProcessRecord()
+        {
+            dlgMain ssmMainUI = new dlgMain();
+            ssmMainUI.ShowDialog();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Management.Automation;
+
+namespace ZalriLio
+{
+    [Cmdlet(VerbsCommon.Get, "SCOMPluginUI")]
+    public class Get_SCOMPluginUI : PSCmdlet
+    {
+        protected override void ProcessRecord()
+        {
+            dlgMain ssmMainUI = new dlgMain();
+            ssmMainUI.SetDebug(true);
+            ssmMainUI.ShowDialog();
+        }
+    }
+}
