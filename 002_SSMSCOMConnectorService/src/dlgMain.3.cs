@@ -5,13 +5,7 @@ using System.IO;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Discovery;
 using Microsoft.EnterpriseManagement.ConnectorFramework;
-using Microsoft.EnterpriseManagement.UI.SdkDataAccess;
-using Microsoft.EnterpriseManagement.Internal;
-using Microsoft.EnterpriseManagement.Runtime;
-using Microsoft.EnterpriseManagement.Common.Internal;
-using Microsoft.WindowsServerSystem.AppLifecycleMonitoring.Health;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Net;
@@ -27,9 +21,7 @@ using System.Security.Cryptography;
 using EldetoUtility;
 using Microsoft.Win32;
 
-using Host = Microsoft.EnterpriseManagement.Discovery.Host;
 
-using EMDiscovery = Microsoft.EnterpriseManagement.Discovery;
 using EMConfiguration = Microsoft.EnterpriseManagement.Configuration;
 using System.Net.NetworkInformation;
 
@@ -95,7 +87,7 @@ namespace SSM_SCOM_Connector_Service
 
             //call rest with access_token in C#
             server_path = @"http://" + ip + ":8080/SSMWeb/api/Hosts/"+ HostOID + "/NodePKs?access_token=" + access_token;
-            SMCSSCS.writeResultToFile("Get " + @"http://" + ip + ":8080/SSMWeb/api/Hosts/" + HostOID + "/NodePKs", true);
+            GALNOVIK.writeResultToFile("Get " + @"http://" + ip + ":8080/SSMWeb/api/Hosts/" + HostOID + "/NodePKs", true);
             WebRequest request1 = WebRequest.Create(server_path);
             request1.Method = "GET";
             request1.Timeout = 5000;
@@ -110,14 +102,14 @@ namespace SSM_SCOM_Connector_Service
                 {
                     string responseFromServer = new StreamReader(response1.GetResponseStream()).ReadToEnd();
 
-                    SMCSSCS.writeResultToFile("responseFromServer " + responseFromServer, true);
+                    GALNOVIK.writeResultToFile("responseFromServer " + responseFromServer, true);
 
 
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     Dictionary<string, dynamic> responsedata = serializer.Deserialize<Dictionary<string, dynamic>>(responseFromServer);
                     foreach (var dmdata in responsedata["data"])
                     {
-                        SMCSSCS.writeResultToFile("InsertNodePKObject " + dmdata["LicenseId"].ToString());
+                        GALNOVIK.writeResultToFile("InsertNodePKObject " + dmdata["LicenseId"].ToString());
                         InsertNodePKObject(ip, HostOID, dmdata["LicenseId"].ToString(), dmdata["KeyName"].ToString(), dmdata["LastCheck"].ToString(), dmdata["CreationDate"].ToString(), dmdata["ExpirationDate"].ToString(), dmdata["SwVersion"].ToString(), dmdata["InvoiceNum"].ToString());
                     }
 
@@ -130,7 +122,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch (Exception e)
             {
-                SMCSSCS.writeResultToFile("http " + e.Message.ToString(), true);
+                GALNOVIK.writeResultToFile("http " + e.Message.ToString(), true);
                 return -1;
             }
         }

@@ -227,10 +227,10 @@ namespace SSM_SCOM_Connector_Service
                     {
                         continue;
                     }
-                    string v_Hostname = hostItem.SubItems[1].Text;
-                    string v_Type = hostItem.SubItems[2].Text;
-                    string v_Address = hostItem.SubItems[3].Text;
-                    string v_Status = hostItem.SubItems[4].Text;
+                    string v_Hostname = hostItem.SubItems[2].Text;
+                    string v_Type = hostItem.SubItems[3].Text;
+                    string v_Address = hostItem.SubItems[4].Text;
+                    string v_Status = hostItem.SubItems[1].Text;
                     string v_LastCheck = hostItem.SubItems[5].Text;
                     string v_HostOID = hostItem.SubItems[6].Text;
                     string v_HostStatus = hostItem.SubItems[7].Text;
@@ -255,8 +255,8 @@ namespace SSM_SCOM_Connector_Service
                     {
                         continue;
                     }
-                    string v_ServiceName = serviceItem.SubItems[1].Text;
-                    string v_Status = serviceItem.SubItems[2].Text;
+                    string v_ServiceName = serviceItem.SubItems[2].Text;
+                    string v_Status = serviceItem.SubItems[1].Text;
                     string v_HostName = serviceItem.SubItems[3].Text;
                     string v_LastCheck = serviceItem.SubItems[4].Text;
                     string v_ServiceOID = serviceItem.SubItems[5].Text;
@@ -296,7 +296,7 @@ namespace SSM_SCOM_Connector_Service
         {
             FileStream fs = new FileStream(Install_Dir+cfgfile, FileMode.Create,
                 FileAccess.Write, FileShare.ReadWrite);
-            StreamWriter wrt = new StreamWriter(fs);
+            StreamWriter wrt = new StreamWriter(AEScrypto.EncryptStream(fs));
             foreach (ListViewItem ssmItem in lvSSMBuffer.Items)
             {
                 wrt.WriteLine(ssmItem.Text + ";" + ssmItem.SubItems[1].Text + ";" + ssmItem.SubItems[2].Text);

@@ -10,10 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.EnterpriseManagement.Configuration;
-using Microsoft.EnterpriseManagement.Monitoring;
 using Microsoft.EnterpriseManagement.Common;
-using Microsoft.EnterpriseManagement.Subscriptions;
-using Microsoft.EnterpriseManagement.Administration;
 using System.IO;
 using System.Web.Script.Serialization;
 
@@ -115,7 +112,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch (Exception ex)
             {
-                SMCSSCS.writeResultToFile("http " + ex.Message.ToString(), true);
+                GALNOVIK.writeResultToFile("http " + ex.Message.ToString(), true);
                 return -1;
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using SSM_SCOM_Connector_Service;
 
 namespace ZalriLio
 {
