@@ -6,9 +6,7 @@ using System.Web.Script.Serialization;
 using System.Management.Automation;
 using Microsoft.Win32;
 
-using EldetoManagementLibrary;
 using Microsoft.EnterpriseManagement.Common;
-using SystemCenter = Microsoft.EnterpriseManagement.Common.SystemCenter;
 using Microsoft.EnterpriseManagement;
 using System.Windows.Forms;
 

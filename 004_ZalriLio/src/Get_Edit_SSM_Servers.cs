@@ -1,4 +1,5 @@
 using System.Management.Automation;
+using SSM_SCOM_Connector_Service;
 
 namespace ZalriLio
 {

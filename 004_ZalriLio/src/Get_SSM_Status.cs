@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.Management.Automation.Host;
 using System.Net;
 
 using ZalriLio;

@@ -1,4 +1,5 @@
 using System.Management.Automation;
+using SSM_SCOM_Connector_Service;
 
 namespace ZalriLio
 {
@@ -8,7 +9,7 @@ namespace ZalriLio
         protected override void ProcessRecord()
         {
             dlgMain.initData();
-            dlgMain.SyncDataToSCOM();
+            dlgMain.SyncDataWithSCOM();
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.Management.Automation.Host;
 using ZalriLio;
 
 
@@ -15,6 +14,7 @@ namespace ZalriLio
 
         protected override void ProcessRecord()
         {
+            Logfile.Log(message, 1);
         }
     }
 }

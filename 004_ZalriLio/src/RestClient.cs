@@ -67,17 +67,17 @@ namespace ZalriLio
             string postData = "grant_type=client_credentials&username=" + Uri.EscapeDataString(Usr ?? "") + "&password=" + Uri.EscapeDataString(Pwd ?? "");
             byte[] data = encoding.GetBytes(postData);
             EndPoint = "http://" + IP + ":" + Port + "/SSMWeb/api/oauth/token";
-            WebRequest request = WebRequest.Create(EndPoint);
-            request.Method = "POST";
-            request.Headers["Authorization"] = "Basic " + System.Convert.ToBase64String(
-                    System.Text.Encoding.Default.GetBytes(Usr + ":" + Pwd));
-            request.ContentType = "application/x-www-form-urlencoded";
-            request.ContentLength = data.Length;
-            request.Timeout = 3000;
-
-
+            // An ip not in the SSM list leaves no host in EndPoint: Create throws, and the caller gets "".
             try
             {
+                WebRequest request = WebRequest.Create(EndPoint);
+                request.Method = "POST";
+                request.Headers["Authorization"] = "Basic " + System.Convert.ToBase64String(
+                        System.Text.Encoding.Default.GetBytes(Usr + ":" + Pwd));
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentLength = data.Length;
+                request.Timeout = 3000;
+
                 Stream requestStream = request.GetRequestStream();
                 requestStream.Write(data, 0, data.Length);
                 HttpWebResponse response2 = request.GetResponse() as HttpWebResponse;

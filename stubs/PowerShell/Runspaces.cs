@@ -68,6 +68,7 @@ namespace System.Management.Automation.Runspaces
             List<string> values = Split(line, names);
             string command = values[0];
             values.RemoveAt(0);
+            names.RemoveAt(0);
             List<object> output = new List<object>();
             if (command.Equals("Out-String", StringComparison.OrdinalIgnoreCase))
             {

@@ -1,0 +1,8 @@
+namespace ZalriLio
+{
+    public enum HttpVerb
+    {
+        GET,
+        POST
+    }
+}
