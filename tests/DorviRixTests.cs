@@ -39,19 +39,17 @@ public class DorviRixTests
     }
 
     [Fact]
-    public void WithoutSessionEachSucceedsAndNothingIsWritten()
+    public void WithoutSessionEachSucceeds()
     {
-        string saved = Environment.GetEnvironmentVariable(Var), log = Path.GetTempFileName();
+        string saved = Environment.GetEnvironmentVariable(Var);
         try
         {
             Environment.SetEnvironmentVariable(Var, null);
             Assert.All(WriteOneOfEachShape(), Assert.True);
-            Assert.Equal(0, new FileInfo(log).Length);
         }
         finally
         {
             Environment.SetEnvironmentVariable(Var, saved);
-            File.Delete(log);
         }
     }
 }

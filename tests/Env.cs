@@ -89,10 +89,16 @@ static class Env
         }
     }
 
+    /// <summary>A new SCOM, with no management pack.</summary>
+    public static void NewScom()
+    {
+        File.Delete(Path.Combine(InstallDir, "scom", "scom-standin-state.json"));
+    }
+
     /// <summary>A new SCOM with the management pack installed by InstallMP.</summary>
     public static void NewScomWithPack()
     {
-        File.Delete(Path.Combine(InstallDir, "scom", "scom-standin-state.json"));
+        NewScom();
         InstallMP("install");
     }
 

@@ -26,6 +26,7 @@ public class InstallMPTests
     [Fact]
     public void RemoveWithNoPackOnlyLogs()
     {
+        Env.NewScom();
         Env.InstallMP("remove");
         Assert.EndsWith("mg not equal one \r\n", Env.Log("SSCS.log"));
         Assert.Equal(0, Packs());
