@@ -19,10 +19,10 @@ namespace InstallMP
         public static MonitoringConnector m_monitoringConnector;
         public static IConnectorFrameworkManagement cfMgmt;
         /// <summary>
-        /// Log file lives in the install folder read from the registry; if the value is missing,
-        /// "NA" is used and the log lands in a relative "NA" folder.
+        /// Log file lives in the install folder read from the registry; if the value or the key is
+        /// missing, "NA" is used and the log lands in a relative "NA" folder.
         /// </summary>
-        static string mLogPath = Path.Combine((string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "Install_Dir", "NA"), "SSCS.log");
+        static string mLogPath = Path.Combine((string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "Install_Dir", "NA") ?? "NA", "SSCS.log");
 
         /// <summary>
         /// Any failure to write the log is swallowed, so logging can never stop an install or
@@ -98,11 +98,16 @@ namespace InstallMP
             // output objects into nicely formatted strings
             pipeline.Commands.Add("Out-String");
 
-            // execute the script
-            Collection<PSObject> results = pipeline.Invoke();
-
-            // close the runspace
-            runspace.Close();
+            // execute the script, closing the runspace even when the script throws
+            Collection<PSObject> results;
+            try
+            {
+                results = pipeline.Invoke();
+            }
+            finally
+            {
+                runspace.Close();
+            }
 
             // convert the script result into a single string
             StringBuilder stringBuilder = new StringBuilder();
@@ -117,7 +122,7 @@ namespace InstallMP
 
         public static void ImportMPIfNeed(string path)
         {
-            writeResultToFile(RunScript("Set-ExecutionPolicy Unrestricted"));
+            writeResultToFile(RunScript("Set-ExecutionPolicy -Scope Process Unrestricted"));
             // Single quotes in the path are doubled so the path stays one literal inside the
             // quoted PowerShell argument.
             writeResultToFile(RunScript("Import-SCOMManagementPack -Fullname '" + (path ?? string.Empty).Replace("'", "''") + "'"));

@@ -10,10 +10,10 @@ namespace InstallMP
 
         private static void importMP()
         {
-            // Both values fall back to "NA" when missing, which gives a path that does not point
-            // at the pack.
-            string install_dir = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "Install_Dir", "NA");
-            string filename = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "MPFileName", "NA");
+            // Both values fall back to "NA" when missing (the value or the whole key), which gives
+            // a path that does not point at the pack.
+            string install_dir = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "Install_Dir", "NA") ?? "NA";
+            string filename = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "MPFileName", "NA") ?? "NA";
             Console.WriteLine("Importing mp:" + Path.Combine(install_dir, filename));
 
             Console.WriteLine("Please wait! Do not close this window!");
