@@ -5,6 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Microsoft.EnterpriseManagement;
+using Microsoft.EnterpriseManagement.Common;
+using Microsoft.EnterpriseManagement.Configuration;
+using Microsoft.EnterpriseManagement.ConnectorFramework;
 using SSM_SCOM_Connector_Service;
 using ZalriLio;
 using Xunit;
@@ -28,6 +32,18 @@ public class ConnectorTests
             .Select(c => Env.Objects(c).Count).ToArray();
     }
 
+    /// <summary>SCOM discovers a computer besides this one.</summary>
+    static void AddComputer(string name)
+    {
+        ManagementGroup mg = new ManagementGroup("localhost");
+        ManagementPackClass computer = mg.EntityTypes.GetClasses(new ManagementPackClassCriteria("Name = 'Microsoft.Windows.Computer'"))[0];
+        CreatableEnterpriseManagementObject other = new CreatableEnterpriseManagementObject(mg, computer);
+        other[computer, "PrincipalName"].Value = name;
+        IncrementalDiscoveryData idd = new IncrementalDiscoveryData();
+        idd.Add(other);
+        idd.Commit(mg);
+    }
+
     [Fact]
     public void SyncWritesEachSSMsDataIntoSCOMOnceAndRaisesItsEvents()
     {
@@ -35,6 +51,7 @@ public class ConnectorTests
         try
         {
             Env.NewScomWithPack();
+            AddComputer("other.example");
             Env.SaveList("127.0.0.1", "127.0.0.2");
             var events = Env.NewSession();
             Sync();
@@ -48,6 +65,7 @@ public class ConnectorTests
             Dictionary<string, string> nodePK = Object("Eldeto.Server.NodePK", "LicenseId", "L3002");
             Assert.Equal(new[] { "127.0.0.1", "H1002" }, new[] { nodePK["SSMAddress"], nodePK["HostOID"] });
             Assert.Equal(new[] { 2, 4, 10, 6, 1 }, Counts());
+            Assert.Single(Env.Log("SSCS.log").Split('\n'), l => l == "InsertDMSObject\r");
 
             List<string[]> lines = events();
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, lines.Where(l => l[1] == "10001" && l[6] == "UP").Select(l => l[4]));

@@ -10,7 +10,7 @@ namespace SSM_SCOM_Connector_Service
     /// </summary>
     public class GALNOVIK
     {
-        static string mLogPath = Path.Combine((string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "Install_Dir", "NA"), "SSCS.log");
+        static string mLogPath = Path.Combine((string)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\EldetoDCMS", "Install_Dir", "NA") ?? "NA", "SSCS.log");
 
         /// <summary>
         /// append false starts the log anew. Any failure to write is swallowed, as in OMCF.

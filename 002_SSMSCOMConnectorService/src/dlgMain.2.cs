@@ -34,8 +34,8 @@ namespace SSM_SCOM_Connector_Service
                 }
             }
             var postData = "grant_type=client_credentials";
-            postData += "&username=" + strUserName;
-            postData += "&password=" + strPassword;
+            postData += "&username=" + Uri.EscapeDataString(strUserName);
+            postData += "&password=" + Uri.EscapeDataString(strPassword);
 
             var data = Encoding.ASCII.GetBytes(postData);
             var request = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/oauth/token");
@@ -50,17 +50,20 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                request.GetRequestStream().Write(data, 0, data.Length);
-                var response_data = request.GetResponse() as HttpWebResponse;
-                if (response_data.StatusCode == System.Net.HttpStatusCode.OK)
+                using (Stream requestStream = request.GetRequestStream())
+                    requestStream.Write(data, 0, data.Length);
+                using (var response_data = request.GetResponse() as HttpWebResponse)
                 {
-                    var responseString = new StreamReader(response_data.GetResponseStream()).ReadToEnd();
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    Dictionary<string, dynamic> jsonObject = serializer.Deserialize<Dictionary<string, dynamic>>(responseString);
-                    accessToken = jsonObject["access_token"];
+                    if (response_data.StatusCode == System.Net.HttpStatusCode.OK)
+                    {
+                        var responseString = new StreamReader(response_data.GetResponseStream()).ReadToEnd();
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        Dictionary<string, dynamic> jsonObject = serializer.Deserialize<Dictionary<string, dynamic>>(responseString);
+                        accessToken = jsonObject["access_token"];
+                    }
+                    else
+                        return -1;
                 }
-                else
-                    return -1;
             }
             catch (System.Net.WebException ex)
             {
@@ -73,24 +76,26 @@ namespace SSM_SCOM_Connector_Service
             myWebRequest_events.Timeout = 5000;
             try
             {
-                HttpWebResponse response_events = myWebRequest_events.GetResponse() as HttpWebResponse;
-                if (response_events.StatusCode == System.Net.HttpStatusCode.OK)
+                using (HttpWebResponse response_events = myWebRequest_events.GetResponse() as HttpWebResponse)
                 {
-                    var responseString_events = new StreamReader(response_events.GetResponseStream()).ReadToEnd();
-                    JavaScriptSerializer serializer_events = new JavaScriptSerializer();
-                    Dictionary<string, dynamic> jsonObject_events = serializer_events.Deserialize<Dictionary<string, dynamic>>(responseString_events);
-                    foreach (var d in jsonObject_events["data"])
+                    if (response_events.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        ListViewItem listviewItem = new ListViewItem(ip + "/" + HostOID);
-                        listviewItem.SubItems.Add(d["EventOID"].ToString());
-                        listviewItem.SubItems.Add(d["TargetOID"].ToString());
-                        listviewItem.SubItems.Add(d["Type"].ToString());
-                        listviewItem.SubItems.Add(d["Severity"].ToString());
-                        listviewItem.SubItems.Add(d["Message"].ToString());
-                        listviewItem.SubItems.Add(d["Time"].ToString());
-                        lvEventBuffer.Items.Add(listviewItem);
+                        var responseString_events = new StreamReader(response_events.GetResponseStream()).ReadToEnd();
+                        JavaScriptSerializer serializer_events = new JavaScriptSerializer();
+                        Dictionary<string, dynamic> jsonObject_events = serializer_events.Deserialize<Dictionary<string, dynamic>>(responseString_events);
+                        foreach (var d in jsonObject_events["data"])
+                        {
+                            ListViewItem listviewItem = new ListViewItem(ip + "/" + HostOID);
+                            listviewItem.SubItems.Add(d["EventOID"].ToString());
+                            listviewItem.SubItems.Add(d["TargetOID"].ToString());
+                            listviewItem.SubItems.Add(d["Type"].ToString());
+                            listviewItem.SubItems.Add(d["Severity"].ToString());
+                            listviewItem.SubItems.Add(d["Message"].ToString());
+                            listviewItem.SubItems.Add(d["Time"].ToString());
+                            lvEventBuffer.Items.Add(listviewItem);
+                        }
+                        return jsonObject_events["data"].Count;
                     }
-                    return jsonObject_events["data"].Count;
                 }
                 return -1;
             }

@@ -50,7 +50,7 @@ namespace SSM_SCOM_Connector_Service
 
 
 
-            string postData = "grant_type=client_credentials&username=" + username + "&password=" + password;
+            string postData = "grant_type=client_credentials&username=" + Uri.EscapeDataString(username) + "&password=" + Uri.EscapeDataString(password);
             byte[] data = new ASCIIEncoding().GetBytes(postData);
             string server_path=@"http://" +ip + ":8080/SSMWeb/api/oauth/token";
 
@@ -63,19 +63,22 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                request.GetRequestStream().Write(data, 0, data.Length);
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                if (response.StatusCode == HttpStatusCode.OK)
+                using (Stream requestStream = request.GetRequestStream())
+                    requestStream.Write(data, 0, data.Length);
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 {
-                    string responseFromServer = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    Dictionary<string, dynamic> responsedata = serializer.Deserialize<Dictionary<string, dynamic>>(responseFromServer);
+                    if (response.StatusCode == HttpStatusCode.OK)
+                    {
+                        string responseFromServer = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        Dictionary<string, dynamic> responsedata = serializer.Deserialize<Dictionary<string, dynamic>>(responseFromServer);
 
-                    access_token = responsedata["access_token"];
-                }
-                else
-                {
-                    return -1;
+                        access_token = responsedata["access_token"];
+                    }
+                    else
+                    {
+                        return -1;
+                    }
                 }
             }
             catch (WebException e)
@@ -94,30 +97,29 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                HttpWebResponse response1 = request1.GetResponse() as HttpWebResponse;
-
-
-
-                if (response1.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse response1 = request1.GetResponse() as HttpWebResponse)
                 {
-                    string responseFromServer = new StreamReader(response1.GetResponseStream()).ReadToEnd();
-
-                    GALNOVIK.writeResultToFile("responseFromServer " + responseFromServer, true);
-
-
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    Dictionary<string, dynamic> responsedata = serializer.Deserialize<Dictionary<string, dynamic>>(responseFromServer);
-                    foreach (var dmdata in responsedata["data"])
+                    if (response1.StatusCode == HttpStatusCode.OK)
                     {
-                        GALNOVIK.writeResultToFile("InsertNodePKObject " + dmdata["LicenseId"].ToString());
-                        InsertNodePKObject(ip, HostOID, dmdata["LicenseId"].ToString(), dmdata["KeyName"].ToString(), dmdata["LastCheck"].ToString(), dmdata["CreationDate"].ToString(), dmdata["ExpirationDate"].ToString(), dmdata["SwVersion"].ToString(), dmdata["InvoiceNum"].ToString());
-                    }
+                        string responseFromServer = new StreamReader(response1.GetResponseStream()).ReadToEnd();
 
-                    return responsedata["data"].Count;
-                }
-                else
-                {
-                    return -1;
+                        GALNOVIK.writeResultToFile("responseFromServer " + responseFromServer, true);
+
+
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        Dictionary<string, dynamic> responsedata = serializer.Deserialize<Dictionary<string, dynamic>>(responseFromServer);
+                        foreach (var dmdata in responsedata["data"])
+                        {
+                            GALNOVIK.writeResultToFile("InsertNodePKObject " + dmdata["LicenseId"].ToString());
+                            InsertNodePKObject(ip, HostOID, dmdata["LicenseId"].ToString(), dmdata["KeyName"].ToString(), dmdata["LastCheck"].ToString(), dmdata["CreationDate"].ToString(), dmdata["ExpirationDate"].ToString(), dmdata["SwVersion"].ToString(), dmdata["InvoiceNum"].ToString());
+                        }
+
+                        return responsedata["data"].Count;
+                    }
+                    else
+                    {
+                        return -1;
+                    }
                 }
             }
             catch (Exception e)

@@ -21,7 +21,7 @@ namespace SSM_SCOM_Connector_Service
             //----------------------------------------------------
             // Get Access Token
             //----------------------------------------------------
-            string postData = "grant_type=client_credentials&username=" + usr + "&password=" + pwd;
+            string postData = "grant_type=client_credentials&username=" + Uri.EscapeDataString(usr) + "&password=" + Uri.EscapeDataString(pwd);
             byte[] byteData = new System.Text.ASCIIEncoding().GetBytes(postData);
 
             WebRequest reqObjToken = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/oauth/token");
@@ -34,24 +34,26 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                reqObjToken.GetRequestStream().Write(byteData, 0, byteData.Length);
+                using (Stream requestStream = reqObjToken.GetRequestStream())
+                    requestStream.Write(byteData, 0, byteData.Length);
 
-                HttpWebResponse WebResponseObjAPI = reqObjToken.GetResponse() as HttpWebResponse;
-
-                if (WebResponseObjAPI.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse WebResponseObjAPI = reqObjToken.GetResponse() as HttpWebResponse)
                 {
-                    string resultsLogin = new StreamReader(WebResponseObjAPI.GetResponseStream()).ReadToEnd();
+                    if (WebResponseObjAPI.StatusCode == HttpStatusCode.OK)
+                    {
+                        string resultsLogin = new StreamReader(WebResponseObjAPI.GetResponseStream()).ReadToEnd();
 
-                    System.Web.Script.Serialization.JavaScriptSerializer jss = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    Dictionary<string, dynamic> dict = jss.Deserialize<Dictionary<string, dynamic>>(resultsLogin);
+                        System.Web.Script.Serialization.JavaScriptSerializer jss = new System.Web.Script.Serialization.JavaScriptSerializer();
+                        Dictionary<string, dynamic> dict = jss.Deserialize<Dictionary<string, dynamic>>(resultsLogin);
 
-                    access_token = dict["access_token"];
+                        access_token = dict["access_token"];
 
 
-                }
-                else
-                {
-                    return false;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
             }
@@ -68,57 +70,58 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                HttpWebResponse WebResponseObjAPI = reqObjAPI.GetResponse() as HttpWebResponse;
-
-                if (WebResponseObjAPI.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse WebResponseObjAPI = reqObjAPI.GetResponse() as HttpWebResponse)
                 {
-                    int inc = 0;
-                    int hstc = 0;
-                    int evtc = 0;
-
-                    string resultsMgmtHosts = new StreamReader(WebResponseObjAPI.GetResponseStream()).ReadToEnd();
-
-                    System.Web.Script.Serialization.JavaScriptSerializer jss = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    Dictionary<string, dynamic> dict = jss.Deserialize<Dictionary<string, dynamic>>(resultsMgmtHosts);
-
-                    inc = dict["data"].Count;
-
-                    //monitoring hosts
-                    foreach (var item in dict["data"])
+                    if (WebResponseObjAPI.StatusCode == HttpStatusCode.OK)
                     {
-                        //Add a new row 
-                        ListViewItem ssmitem = new ListViewItem(ip);
+                        int inc = 0;
+                        int hstc = 0;
+                        int evtc = 0;
 
-                        //add subitems to the new row
-                        ssmitem.SubItems.Add(item["Status"].ToString());
-                        ssmitem.SubItems.Add(item["Name"].ToString());
-                        ssmitem.SubItems.Add(item["Type"].ToString());
-                        ssmitem.SubItems.Add(item["Address"].ToString());
-                        ssmitem.SubItems.Add(item["LastCheck"].ToString());
-                        ssmitem.SubItems.Add(item["HostOID"].ToString());
-                        ssmitem.SubItems.Add(item["StatusInformation"].ToString());
-                        ssmitem.SubItems.Add(item["StateType"].ToString());
+                        string resultsMgmtHosts = new StreamReader(WebResponseObjAPI.GetResponseStream()).ReadToEnd();
 
-                        //add new row to the listview
-                        lvHostBuffer.Items.Add(ssmitem);
+                        System.Web.Script.Serialization.JavaScriptSerializer jss = new System.Web.Script.Serialization.JavaScriptSerializer();
+                        Dictionary<string, dynamic> dict = jss.Deserialize<Dictionary<string, dynamic>>(resultsMgmtHosts);
 
-                        //----------------------------------------------------
-                        // services and events count
-                        //----------------------------------------------------
-                        hstc += Get_Services(ip, item["HostOID"].ToString());
-                        evtc += Get_Events(ip, item["HostOID"].ToString());
+                        inc = dict["data"].Count;
+
+                        //monitoring hosts
+                        foreach (var item in dict["data"])
+                        {
+                            //Add a new row 
+                            ListViewItem ssmitem = new ListViewItem(ip);
+
+                            //add subitems to the new row
+                            ssmitem.SubItems.Add(item["Status"].ToString());
+                            ssmitem.SubItems.Add(item["Name"].ToString());
+                            ssmitem.SubItems.Add(item["Type"].ToString());
+                            ssmitem.SubItems.Add(item["Address"].ToString());
+                            ssmitem.SubItems.Add(item["LastCheck"].ToString());
+                            ssmitem.SubItems.Add(item["HostOID"].ToString());
+                            ssmitem.SubItems.Add(item["StatusInformation"].ToString());
+                            ssmitem.SubItems.Add(item["StateType"].ToString());
+
+                            //add new row to the listview
+                            lvHostBuffer.Items.Add(ssmitem);
+
+                            //----------------------------------------------------
+                            // services and events count
+                            //----------------------------------------------------
+                            hstc += Get_Services(ip, item["HostOID"].ToString());
+                            evtc += Get_Events(ip, item["HostOID"].ToString());
+                        }
+
+                        //set columns on listview
+                        lvSSMBuffer.Items[index].SubItems[3].Text = inc.ToString();
+                        lvSSMBuffer.Items[index].SubItems[4].Text = hstc.ToString();
+
+                        return true;
+
                     }
-
-                    //set columns on listview
-                    lvSSMBuffer.Items[index].SubItems[3].Text = inc.ToString();
-                    lvSSMBuffer.Items[index].SubItems[4].Text = hstc.ToString();
-
-                    return true;
-
-                }
-                else
-                {
-                    return false;
+                    else
+                    {
+                        return false;
+                    }
                 }
 
             }

@@ -190,7 +190,7 @@ namespace SSM_SCOM_Connector_Service
                 ListClassObjects("Microsoft.Windows.Computer", ref SCOMComputersBuffer);
                 foreach (ListViewItem sttItem in SCOMComputersBuffer.Items)
                 {
-                    if (!FoundExistingItem(SCOMComputersBuffer, "Name", System.Net.Dns.GetHostEntry("LocalHost").HostName))
+                    if (sttItem.Text.NotEquals(System.Net.Dns.GetHostEntry("LocalHost").HostName))
                     {
                         GALNOVIK.writeResultToFile("Computer " + System.Net.Dns.GetHostEntry("LocalHost").HostName + " not found",true);
                         continue;
@@ -345,7 +345,7 @@ namespace SSM_SCOM_Connector_Service
             }
             try
             {
-                EnterpriseManagementGroup emg = new EnterpriseManagementGroup("localhost");
+                EnterpriseManagementGroup emg = m_managementGroup;
                 ManagementPackClass managementPackClass = GetManagementPackClass(classname);
                 IObjectReader<EnterpriseManagementObject> mpObjectReader = emg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(managementPackClass, ObjectQueryOptions.Default);
 

@@ -32,7 +32,7 @@ namespace SSM_SCOM_Connector_Service
                 }
             }
           
-            string post_data = "grant_type=client_credentials&username=" + username + "&password=" + password;
+            string post_data = "grant_type=client_credentials&username=" + Uri.EscapeDataString(username) + "&password=" + Uri.EscapeDataString(password);
             byte[] bytes = new ASCIIEncoding().GetBytes(post_data);
 
             WebRequest request = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/oauth/token");
@@ -51,19 +51,21 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                request.GetRequestStream().Write(bytes, 0, bytes.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                    requestStream.Write(bytes, 0, bytes.Length);
 
-                HttpWebResponse resp_Token = request.GetResponse() as HttpWebResponse;
-
-                if (resp_Token.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse resp_Token = request.GetResponse() as HttpWebResponse)
                 {
-                    string result_Token = new StreamReader(resp_Token.GetResponseStream()).ReadToEnd();
-                    JavaScriptSerializer js_Token = new JavaScriptSerializer();
-                    Dictionary<string, dynamic> table_Token = js_Token.Deserialize<Dictionary<string, dynamic>>(result_Token);
-                    token = table_Token["access_token"];
+                    if (resp_Token.StatusCode == HttpStatusCode.OK)
+                    {
+                        string result_Token = new StreamReader(resp_Token.GetResponseStream()).ReadToEnd();
+                        JavaScriptSerializer js_Token = new JavaScriptSerializer();
+                        Dictionary<string, dynamic> table_Token = js_Token.Deserialize<Dictionary<string, dynamic>>(result_Token);
+                        token = table_Token["access_token"];
+                    }
+                    else
+                        return -1;
                 }
-                else
-                    return -1;
             }
             catch (WebException)
             {
@@ -79,36 +81,37 @@ namespace SSM_SCOM_Connector_Service
 
             try
             {
-                HttpWebResponse resp_Hosts = request_GETHosts.GetResponse() as HttpWebResponse;
-
-                if (resp_Hosts.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse resp_Hosts = request_GETHosts.GetResponse() as HttpWebResponse)
                 {
-
-                    string result_Hosts = new StreamReader(resp_Hosts.GetResponseStream()).ReadToEnd();
-
-                    JavaScriptSerializer js_Hosts = new JavaScriptSerializer();
-
-                    Dictionary<string, dynamic> table_Hosts = js_Hosts.Deserialize<Dictionary<string, dynamic>>(result_Hosts);
-
-                    foreach (var size in table_Hosts["data"])
+                    if (resp_Hosts.StatusCode == HttpStatusCode.OK)
                     {
-                        ListViewItem item = new ListViewItem(ip);
-                        item.SubItems.Add(size["Status"].ToString());
-                        item.SubItems.Add(size["ServiceName"].ToString());
-                        item.SubItems.Add(size["HostName"].ToString());
-                        item.SubItems.Add(size["LastCheck"].ToString());
-                        item.SubItems.Add(size["ServiceOID"].ToString());
-                        item.SubItems.Add(size["StatusInformation"].ToString());    //StatusInformation
-                        item.SubItems.Add(size["StateType"].ToString());    //StateType
-                        item.SubItems.Add(size["HostOID"].ToString());  //HostOID
-                        item.SubItems.Add(size["HostAddress"].ToString());  //HostAddress
-                        lvServiceBuffer.Items.Add(item);
-                    }
 
-                    return table_Hosts["data"].Count;
+                        string result_Hosts = new StreamReader(resp_Hosts.GetResponseStream()).ReadToEnd();
+
+                        JavaScriptSerializer js_Hosts = new JavaScriptSerializer();
+
+                        Dictionary<string, dynamic> table_Hosts = js_Hosts.Deserialize<Dictionary<string, dynamic>>(result_Hosts);
+
+                        foreach (var size in table_Hosts["data"])
+                        {
+                            ListViewItem item = new ListViewItem(ip);
+                            item.SubItems.Add(size["Status"].ToString());
+                            item.SubItems.Add(size["ServiceName"].ToString());
+                            item.SubItems.Add(size["HostName"].ToString());
+                            item.SubItems.Add(size["LastCheck"].ToString());
+                            item.SubItems.Add(size["ServiceOID"].ToString());
+                            item.SubItems.Add(size["StatusInformation"].ToString());    //StatusInformation
+                            item.SubItems.Add(size["StateType"].ToString());    //StateType
+                            item.SubItems.Add(size["HostOID"].ToString());  //HostOID
+                            item.SubItems.Add(size["HostAddress"].ToString());  //HostAddress
+                            lvServiceBuffer.Items.Add(item);
+                        }
+
+                        return table_Hosts["data"].Count;
+                    }
+                    else
+                        return -1;
                 }
-                else
-                    return -1;
             }
             catch (Exception ex)
             {
