@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management.Automation.Runspaces;
+using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using EldetoUtility;
@@ -104,10 +105,57 @@ public class ZalriLioTests : IClassFixture<SampleSSM>
     [Theory]
     [InlineData("AssetInfo")]
     [InlineData("SysUtil")]
-    public void ReportIsPrintedAndExported(string report)
+    public void ReportIsPrintedAndExportedOrNGWithNoExportsFolder(string report)
     {
         Assert.Equal(Sample("H1001", report), Run("Get-" + report + " 127.0.0.1 H1001").Single());
         Assert.Equal(Sample("H1001", report), Exported(report + "_H1001.txt"));
+        string exports = Path.Combine(Env.InstallDir, "exports");
+        Directory.Move(exports, exports + ".moved");
+        try
+        {
+            Assert.Equal("NG", Run("Get-" + report + " 127.0.0.1 H1001").Single());
+        }
+        finally
+        {
+            Directory.Move(exports + ".moved", exports);
+        }
+    }
+
+    [Theory]
+    [InlineData("AssetInfo", false)]
+    [InlineData("SysUtil", false)]
+    [InlineData("BiosCfg", true)]
+    [InlineData("BmcCfg", true)]
+    [InlineData("BmcLog", true)]
+    public void FailedExportJobGivesNG(string export, bool dialog)
+    {
+        JavaScriptSerializer serializer = new JavaScriptSerializer();
+        Dictionary<string, object> data = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(Env.SampleData));
+        foreach (Dictionary<string, object> host in (ArrayList)data["Hosts"])
+            host.Remove(export);
+        string path = Path.Combine(Env.InstallDir, "no" + export + ".json");
+        File.WriteAllText(path, serializer.Serialize(data));
+        Process ssm = Env.StartSSM("127.0.0.2", path);
+        try
+        {
+            Env.SaveList("127.0.0.1", "127.0.0.2");
+            List<object> output = null;
+            Thread run = new Thread(() =>
+            {
+                if (dialog)
+                    AnswerOK<dlgCfgFile>();
+                output = Run("Get-" + export + " 127.0.0.2 H1001");
+            });
+            run.IsBackground = true;
+            run.Start();
+            Assert.True(run.Join(30000), "Get-" + export + " still polls the failed job");
+            Assert.Equal("NG", output.Single());
+        }
+        finally
+        {
+            Env.SaveList("127.0.0.1");
+            Env.Stop(ssm);
+        }
     }
 
     [Theory]

@@ -30,22 +30,24 @@ namespace ZalriLio
             request.Timeout = 5000;
             try
             {
-                HttpWebResponse webResponse = request.GetResponse() as HttpWebResponse;
-                if (webResponse.StatusCode == HttpStatusCode.Accepted)
+                using (HttpWebResponse webResponse = request.GetResponse() as HttpWebResponse)
                 {
-                    //Deserialize JSON data
-                    StreamReader sr = new StreamReader(webResponse.GetResponseStream());
-                    string Text = sr.ReadToEnd();
-                    JavaScriptSerializer jss = new JavaScriptSerializer();
-                    dynamic data = jss.Deserialize<dynamic>(Text);
-                    FinishedURI = data["data"]["location"];
-                    AssetInfoURI = data["data"]["resultURL"][0];
-                }
-                else
-                {
-                    string tmpas = "NG";
-                    WriteObject(tmpas, true);
-					return;
+                    if (webResponse.StatusCode == HttpStatusCode.Accepted)
+                    {
+                        //Deserialize JSON data
+                        StreamReader sr = new StreamReader(webResponse.GetResponseStream());
+                        string Text = sr.ReadToEnd();
+                        JavaScriptSerializer jss = new JavaScriptSerializer();
+                        dynamic data = jss.Deserialize<dynamic>(Text);
+                        FinishedURI = data["data"]["location"];
+                        AssetInfoURI = data["data"]["resultURL"][0];
+                    }
+                    else
+                    {
+                        string tmpas = "NG";
+                        WriteObject(tmpas, true);
+                        return;
+                    }
                 }
                 
             }
@@ -64,20 +66,29 @@ namespace ZalriLio
                 request2.Timeout = 5000;
                 try
                 {
-                    HttpWebResponse webResponse = request2.GetResponse() as HttpWebResponse;
-                    if (webResponse.StatusCode == HttpStatusCode.OK)
+                    using (HttpWebResponse webResponse = request2.GetResponse() as HttpWebResponse)
                     {
-                        //Deserialize JSON data
-                        StreamReader sr = new StreamReader(webResponse.GetResponseStream());
-                        string Text = sr.ReadToEnd();
-                        JavaScriptSerializer jss = new JavaScriptSerializer();
-                        dynamic data = jss.Deserialize<dynamic>(Text);
-                        Status_Value = data["data"]["status"];
-                    }
-                    else
-                    {
-                        string tmpas = "NG";
-                        WriteObject(tmpas, true);
+                        if (webResponse.StatusCode == HttpStatusCode.OK)
+                        {
+                            //Deserialize JSON data
+                            StreamReader sr = new StreamReader(webResponse.GetResponseStream());
+                            string Text = sr.ReadToEnd();
+                            JavaScriptSerializer jss = new JavaScriptSerializer();
+                            dynamic data = jss.Deserialize<dynamic>(Text);
+                            Status_Value = data["data"]["status"];
+                            if (Status_Value != "FINISHED" && Status_Value != "RUNNING")
+                            {
+                                string tmpas = "NG";
+                                WriteObject(tmpas, true);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            string tmpas = "NG";
+                            WriteObject(tmpas, true);
+                            return;
+                        }
                     }
                 }
                 catch (WebException ex)
@@ -94,27 +105,35 @@ namespace ZalriLio
             request3.Timeout = 5000;
             try
             {
-                HttpWebResponse webResponse = request3.GetResponse() as HttpWebResponse;
-                if (webResponse.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse webResponse = request3.GetResponse() as HttpWebResponse)
                 {
-                    //Deserialize JSON data
-                    StreamReader sr = new StreamReader(webResponse.GetResponseStream());
-                    string Text = sr.ReadToEnd();
+                    if (webResponse.StatusCode == HttpStatusCode.OK)
+                    {
+                        //Deserialize JSON data
+                        StreamReader sr = new StreamReader(webResponse.GetResponseStream());
+                        string Text = sr.ReadToEnd();
 
-                    var values = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
-                    string fileName = "exports\\AssetInfo_" + HostOID + ".txt";
-                    System.IO.File.WriteAllText(System.IO.Path.Combine(values.ToString(), fileName), Text);
-                    WriteObject(Text, true);
-                }
-                else
-                {
-                    string tmpas = "NG";
-                    WriteObject(tmpas, true);
+                        var values = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
+                        string fileName = "exports\\AssetInfo_" + HostOID + ".txt";
+                        System.IO.File.WriteAllText(System.IO.Path.Combine(values.ToString(), fileName), Text);
+                        WriteObject(Text, true);
+                    }
+                    else
+                    {
+                        string tmpas = "NG";
+                        WriteObject(tmpas, true);
+                    }
                 }
             }
             catch (WebException ex)
             {
                 WebResponse errorResponse = ex.Response;
+                string tmpas = "NG";
+                WriteObject(tmpas, true);
+            }
+            catch (Exception)
+            {
+                // the export file could not be written
                 string tmpas = "NG";
                 WriteObject(tmpas, true);
             }

@@ -55,25 +55,27 @@ namespace ZalriLio
             request.Timeout = 5000;
             try
             {
-                var response = request.GetResponse() as HttpWebResponse;
-                if (response.StatusCode == HttpStatusCode.Accepted)
+                using (var response = request.GetResponse() as HttpWebResponse)
                 {
-                    String result = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    System.Web.Script.Serialization.JavaScriptSerializer serializer =
-                        new System.Web.Script.Serialization.JavaScriptSerializer();
+                    if (response.StatusCode == HttpStatusCode.Accepted)
+                    {
+                        String result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                        System.Web.Script.Serialization.JavaScriptSerializer serializer =
+                            new System.Web.Script.Serialization.JavaScriptSerializer();
 
-                    dynamic dresult = serializer.Deserialize<Object>(result);
-                    location = dresult["data"]["location"];
-                    resultURL = dresult["data"]["resultURL"][0];
+                        dynamic dresult = serializer.Deserialize<Object>(result);
+                        location = dresult["data"]["location"];
+                        resultURL = dresult["data"]["resultURL"][0];
 
-                    
 
-                }
-                else
-                {
-                    String returnmsg = "NG";
-                    WriteObject(returnmsg, true);
-                    return;
+
+                    }
+                    else
+                    {
+                        String returnmsg = "NG";
+                        WriteObject(returnmsg, true);
+                        return;
+                    }
                 }
             }
             catch (WebException we)
@@ -93,24 +95,32 @@ namespace ZalriLio
                 request2.Timeout = 5000;
                 try
                 {
-                    var response2 = request2.GetResponse() as HttpWebResponse;
-                    if (response2.StatusCode == HttpStatusCode.OK)
+                    using (var response2 = request2.GetResponse() as HttpWebResponse)
                     {
-                        String result = new StreamReader(response2.GetResponseStream()).ReadToEnd();
-                        System.Web.Script.Serialization.JavaScriptSerializer serializer =
-                            new System.Web.Script.Serialization.JavaScriptSerializer();
+                        if (response2.StatusCode == HttpStatusCode.OK)
+                        {
+                            String result = new StreamReader(response2.GetResponseStream()).ReadToEnd();
+                            System.Web.Script.Serialization.JavaScriptSerializer serializer =
+                                new System.Web.Script.Serialization.JavaScriptSerializer();
 
-                        dynamic dresult = serializer.Deserialize<Object>(result);
-                        state = dresult["data"]["status"];
+                            dynamic dresult = serializer.Deserialize<Object>(result);
+                            state = dresult["data"]["status"];
+                            if (state != "FINISHED" && state != "RUNNING")
+                            {
+                                String returnmsg = "NG";
+                                WriteObject(returnmsg, true);
+                                return;
+                            }
 
 
 
-                    }
-                    else
-                    {
-                        String returnmsg = "NG";
-                        WriteObject(returnmsg, true);
-                        return;
+                        }
+                        else
+                        {
+                            String returnmsg = "NG";
+                            WriteObject(returnmsg, true);
+                            return;
+                        }
                     }
                 }
                 catch (WebException we)
@@ -130,22 +140,30 @@ namespace ZalriLio
             request3.Timeout = 5000;
             try
             {
-                var response3 = request3.GetResponse() as HttpWebResponse;
-                if (response3.StatusCode == HttpStatusCode.OK)
+                using (var response3 = request3.GetResponse() as HttpWebResponse)
                 {
-                    String result = new StreamReader(response3.GetResponseStream()).ReadToEnd();
-                    File.WriteAllText(exportFile, result);
-                    WriteObject(result, true);
-                }
-                else
-                {
-                    String returnmsg = "NG";
-                    WriteObject(returnmsg, true);
+                    if (response3.StatusCode == HttpStatusCode.OK)
+                    {
+                        String result = new StreamReader(response3.GetResponseStream()).ReadToEnd();
+                        File.WriteAllText(exportFile, result);
+                        WriteObject(result, true);
+                    }
+                    else
+                    {
+                        String returnmsg = "NG";
+                        WriteObject(returnmsg, true);
+                    }
                 }
             }
             catch (WebException we)
             {
                 var resp2 = we.Response;
+                String returnmsg = "NG";
+                WriteObject(returnmsg, true);
+            }
+            catch (Exception)
+            {
+                // the export file could not be written
                 String returnmsg = "NG";
                 WriteObject(returnmsg, true);
             }

@@ -45,29 +45,29 @@ namespace ZalriLio
 
             string locationURL = "";
             string resultURL = "";
-            HttpWebResponse resp;
 
             WebRequest request = WebRequest.Create("http://" + this.IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BmcCfg?access_token=" + Token);
             request.Method = "GET";
             request.Timeout = 5000;
             try
             {
-                resp = request.GetResponse() as HttpWebResponse;
-
-                if (resp.StatusCode == HttpStatusCode.Accepted)
+                using (HttpWebResponse resp = request.GetResponse() as HttpWebResponse)
                 {
-                    string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                    if (resp.StatusCode == HttpStatusCode.Accepted)
+                    {
+                        string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
 
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    dynamic jsonResult = serializer.Deserialize<object>(responseString);
-                    locationURL = jsonResult["data"]["location"];
-                    resultURL = jsonResult["data"]["resultURL"][0];
-                }
-                else
-                {
-                    string jStr = "NG";
-                    this.WriteObject(jStr, true);
-                    return;
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        dynamic jsonResult = serializer.Deserialize<object>(responseString);
+                        locationURL = jsonResult["data"]["location"];
+                        resultURL = jsonResult["data"]["resultURL"][0];
+                    }
+                    else
+                    {
+                        string jStr = "NG";
+                        this.WriteObject(jStr, true);
+                        return;
+                    }
                 }
             }
 
@@ -87,20 +87,28 @@ namespace ZalriLio
                 request.Timeout = 5000;
                 try
                 {
-                    resp = request.GetResponse() as HttpWebResponse;
-
-                    if (resp.StatusCode == HttpStatusCode.OK)
+                    using (HttpWebResponse resp = request.GetResponse() as HttpWebResponse)
                     {
-                        string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                        if (resp.StatusCode == HttpStatusCode.OK)
+                        {
+                            string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
 
-                        JavaScriptSerializer serializer = new JavaScriptSerializer();
-                        dynamic jsonResult = serializer.Deserialize<object>(responseString);
-                        status = jsonResult["data"]["status"];
-                    }
-                    else
-                    {
-                        string jStr = "NG";
-                        this.WriteObject(jStr, true);
+                            JavaScriptSerializer serializer = new JavaScriptSerializer();
+                            dynamic jsonResult = serializer.Deserialize<object>(responseString);
+                            status = jsonResult["data"]["status"];
+                            if (status != "FINISHED" && status != "RUNNING")
+                            {
+                                string jStr = "NG";
+                                this.WriteObject(jStr, true);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            string jStr = "NG";
+                            this.WriteObject(jStr, true);
+                            return;
+                        }
                     }
                 }
 
@@ -120,24 +128,31 @@ namespace ZalriLio
             request.Timeout = 5000;
             try
             {
-                resp = request.GetResponse() as HttpWebResponse;
-
-                if (resp.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse resp = request.GetResponse() as HttpWebResponse)
                 {
-                    string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
-                    File.WriteAllText(filename, responseString);
-                    this.WriteObject(responseString, true);
-                }
-                else
-                {
-                    string jStr = "NG";
-                    this.WriteObject(jStr, true);
+                    if (resp.StatusCode == HttpStatusCode.OK)
+                    {
+                        string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                        File.WriteAllText(filename, responseString);
+                        this.WriteObject(responseString, true);
+                    }
+                    else
+                    {
+                        string jStr = "NG";
+                        this.WriteObject(jStr, true);
+                    }
                 }
             }
 
             catch (WebException exc)
             {
                 var resp2 = exc.Response;
+                string jStr = "NG";
+                this.WriteObject(jStr, true);
+            }
+            catch (Exception)
+            {
+                // the export file could not be written
                 string jStr = "NG";
                 this.WriteObject(jStr, true);
             }

@@ -54,20 +54,23 @@ namespace ZalriLio
 
             // Stage 1: generate and get location and href
             try {
-                HttpWebResponse httpresponse = requestsurl.GetResponse() as HttpWebResponse;
-                if (httpresponse.StatusCode == HttpStatusCode.Accepted)
+                using (HttpWebResponse httpresponse = requestsurl.GetResponse() as HttpWebResponse)
                 {
-                    string reply = new System.IO.StreamReader(httpresponse.GetResponseStream()).ReadToEnd();
-                    var jss = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    dynamic ret = jss.Deserialize<dynamic>(reply);
-                    location = ret["data"]["location"];
-                    href = ret["data"]["resultURL"][0];
+                    if (httpresponse.StatusCode == HttpStatusCode.Accepted)
+                    {
+                        string reply = new System.IO.StreamReader(httpresponse.GetResponseStream()).ReadToEnd();
+                        var jss = new System.Web.Script.Serialization.JavaScriptSerializer();
+                        dynamic ret = jss.Deserialize<dynamic>(reply);
+                        location = ret["data"]["location"];
+                        href = ret["data"]["resultURL"][0];
+                    }
+                    else
+                    { 
+                        string ret = "NG";
+                        WriteObject(ret, true);
+                        return;
+                    }                
                 }
-                else
-                { 
-                    string ret = "NG";
-                    WriteObject(ret, true);
-                }                
             } catch (WebException ex) {
                 WebResponse errrsp = ex.Response;
                 string ret = "NG";
@@ -83,18 +86,27 @@ namespace ZalriLio
                 requestloc.Timeout = 5000;
                 try
                 {
-                    HttpWebResponse httpres = requestloc.GetResponse() as HttpWebResponse;
-                    if (httpres.StatusCode == HttpStatusCode.OK) 
+                    using (HttpWebResponse httpres = requestloc.GetResponse() as HttpWebResponse)
                     {
-                        string replyloc = new System.IO.StreamReader(httpres.GetResponseStream()).ReadToEnd();
-                        var jssp = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        dynamic ret = jssp.Deserialize<dynamic>(replyloc);
-                        status = ret["data"]["status"];
-                    }
-                    else
-                    {
-                        string ret = "NG";
-                        WriteObject(ret, true);
+                        if (httpres.StatusCode == HttpStatusCode.OK) 
+                        {
+                            string replyloc = new System.IO.StreamReader(httpres.GetResponseStream()).ReadToEnd();
+                            var jssp = new System.Web.Script.Serialization.JavaScriptSerializer();
+                            dynamic ret = jssp.Deserialize<dynamic>(replyloc);
+                            status = ret["data"]["status"];
+                            if (status != "FINISHED" && status != "RUNNING")
+                            {
+                                string ng = "NG";
+                                WriteObject(ng, true);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            string ret = "NG";
+                            WriteObject(ret, true);
+                            return;
+                        }
                     }
                 }
                 catch (WebException ex)
@@ -113,22 +125,30 @@ namespace ZalriLio
             requesthref.Timeout = 5000;
             try
             {
-                HttpWebResponse httprespy = requesthref.GetResponse() as HttpWebResponse;
-                if (httprespy.StatusCode == HttpStatusCode.OK) 
-                { 
-                    string replyloc = new System.IO.StreamReader(httprespy.GetResponseStream()).ReadToEnd();
-                    File.WriteAllText(fname, replyloc);
-                    WriteObject(replyloc, true);
-                }
-                else
+                using (HttpWebResponse httprespy = requesthref.GetResponse() as HttpWebResponse)
                 {
-                    string ret = "NG";
-                    WriteObject(ret, true);
+                    if (httprespy.StatusCode == HttpStatusCode.OK) 
+                    { 
+                        string replyloc = new System.IO.StreamReader(httprespy.GetResponseStream()).ReadToEnd();
+                        File.WriteAllText(fname, replyloc);
+                        WriteObject(replyloc, true);
+                    }
+                    else
+                    {
+                        string ret = "NG";
+                        WriteObject(ret, true);
+                    }
                 }
             }
             catch (WebException ex)
             {
                 WebResponse errrsp = ex.Response;
+                string ret = "NG";
+                WriteObject(ret, true);
+            }
+            catch (Exception)
+            {
+                // the export file could not be written
                 string ret = "NG";
                 WriteObject(ret, true);
             }

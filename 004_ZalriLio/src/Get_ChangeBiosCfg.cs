@@ -82,33 +82,36 @@ namespace ZalriLio
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
                 requestStream.Write(formitembytes, 0, formitembytes.Length);
 
-                FileStream fileStream = new FileStream(Filename, FileMode.Open, FileAccess.Read);
-                var buffer = new byte[4096];
-                var bytesRead = 0;
-                while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+                using (FileStream fileStream = new FileStream(Filename, FileMode.Open, FileAccess.Read))
                 {
-                    requestStream.Write(buffer, 0, bytesRead);
+                    var buffer = new byte[4096];
+                    var bytesRead = 0;
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+                    {
+                        requestStream.Write(buffer, 0, bytesRead);
+                    }
                 }
-                fileStream.Close();
 
                 byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary2 + "--\r\n");
                 requestStream.Write(trailer, 0, trailer.Length);
                 requestStream.Close();
                 requestStream = null;
 
-                HttpWebResponse response3 = request.GetResponse() as HttpWebResponse;
-                if (response3.StatusCode == HttpStatusCode.Accepted)
+                using (HttpWebResponse response3 = request.GetResponse() as HttpWebResponse)
                 {
-                    string result1 = new StreamReader(response3.GetResponseStream()).ReadToEnd();
-                    var serializer = new JavaScriptSerializer();
-                    dynamic dynObj = serializer.Deserialize<object>(result1);
-                    Token_Path = dynObj["data"]["location"];
-                }
-                else
-                {
-                    string objOut = "NG";
-                    WriteObject(objOut, true);
-                    return;
+                    if (response3.StatusCode == HttpStatusCode.Accepted)
+                    {
+                        string result1 = new StreamReader(response3.GetResponseStream()).ReadToEnd();
+                        var serializer = new JavaScriptSerializer();
+                        dynamic dynObj = serializer.Deserialize<object>(result1);
+                        Token_Path = dynObj["data"]["location"];
+                    }
+                    else
+                    {
+                        string objOut = "NG";
+                        WriteObject(objOut, true);
+                        return;
+                    }
                 }
             }
             catch (WebException)
@@ -129,31 +132,34 @@ namespace ZalriLio
 
                 try
                 { 
-                    HttpWebResponse response4 = request2.GetResponse() as HttpWebResponse;
-                    if (response4.StatusCode == HttpStatusCode.OK)
+                    using (HttpWebResponse response4 = request2.GetResponse() as HttpWebResponse)
                     {
-                        string result2 = new StreamReader(response4.GetResponseStream()).ReadToEnd();
-                        var serializer2 = new JavaScriptSerializer();
-                        dynamic dynObj2 = serializer2.Deserialize<object>(result2);
-                        string status = dynObj2["data"]["status"];
-                        Console.WriteLine(status);
-                        if (status == "RUNNING")
+                        if (response4.StatusCode == HttpStatusCode.OK)
                         {
-                            continue;
+                            string result2 = new StreamReader(response4.GetResponseStream()).ReadToEnd();
+                            var serializer2 = new JavaScriptSerializer();
+                            dynamic dynObj2 = serializer2.Deserialize<object>(result2);
+                            string status = dynObj2["data"]["status"];
+                            Console.WriteLine(status);
+                            if (status == "RUNNING")
+                            {
+                                continue;
+                            }
+                            else
+                            {
+                                Console.WriteLine((string)dynObj2["data"]["message"]);
+                                Console.WriteLine("");
+                                Console.WriteLine("Note: You have to reboot or power up the system for the changes to take effect");
+                                WriteObject("", true);
+                                break;
+                            }
                         }
                         else
                         {
-                            Console.WriteLine((string)dynObj2["data"]["message"]);
-                            Console.WriteLine("");
-                            Console.WriteLine("Note: You have to reboot or power up the system for the changes to take effect");
-                            WriteObject("", true);
+                            string objOut = "NG";
+                            WriteObject(objOut, true);
                             break;
                         }
-                    }
-                    else
-                    {
-                        string objOut = "NG";
-                        WriteObject(objOut, true);
                     }
                 }
                 catch (WebException)

@@ -42,21 +42,23 @@ namespace ZalriLio {
             req.Timeout = 5000;  /* timeout値 */
 
             try {
-                Stream reqStream = req.GetRequestStream();
-                reqStream.Write(param, 0, param.Length);
+                using (Stream reqStream = req.GetRequestStream())
+                    reqStream.Write(param, 0, param.Length);
 
-                HttpWebResponse http_res = req.GetResponse() as HttpWebResponse; // HTTPレスポンス取得
-                if (http_res.StatusCode == HttpStatusCode.Accepted) {
-                    // jsonデータを解析してリストを作成
-                    string result = new StreamReader(http_res.GetResponseStream()).ReadToEnd();
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    var res = serializer.Deserialize<dynamic>(result);
-                    strjobUrl = res["data"]["location"];
+                using (HttpWebResponse http_res = req.GetResponse() as HttpWebResponse) // HTTPレスポンス取得
+                {
+                    if (http_res.StatusCode == HttpStatusCode.Accepted) {
+                        // jsonデータを解析してリストを作成
+                        string result = new StreamReader(http_res.GetResponseStream()).ReadToEnd();
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        var res = serializer.Deserialize<dynamic>(result);
+                        strjobUrl = res["data"]["location"];
 
-                } else {
-                    string strmsg0 = "NG";
-                    WriteObject(strmsg0, true);
-                    return;
+                    } else {
+                        string strmsg0 = "NG";
+                        WriteObject(strmsg0, true);
+                        return;
+                    }
                 }
             } catch (WebException) {
                 string strmsg0 = "NG";
@@ -72,25 +74,28 @@ namespace ZalriLio {
                 req1.Timeout = 5000;  /* timeout値 */
 
                 try {
-                    HttpWebResponse http_res = req1.GetResponse() as HttpWebResponse; // HTTPレスポンス取得
-                    if (http_res.StatusCode == HttpStatusCode.OK) {
-                        // jsonデータを解析してステータスを作成
-                        string result = new StreamReader(http_res.GetResponseStream()).ReadToEnd();
-                        JavaScriptSerializer serializer = new JavaScriptSerializer();
-                        var res = serializer.Deserialize<dynamic>(result);
-                        // ステータス
-                        string status = res["data"]["status"];
-                        System.Console.WriteLine(status);
-                        if (status != "RUNNING") {
-                            // 結果を表示します
-                            System.Console.WriteLine(res["data"]["message"]);
-                            WriteObject("", true);   // ログ消去コマンドで返す値は現時点で無し
+                    using (HttpWebResponse http_res = req1.GetResponse() as HttpWebResponse) // HTTPレスポンス取得
+                    {
+                        if (http_res.StatusCode == HttpStatusCode.OK) {
+                            // jsonデータを解析してステータスを作成
+                            string result = new StreamReader(http_res.GetResponseStream()).ReadToEnd();
+                            JavaScriptSerializer serializer = new JavaScriptSerializer();
+                            var res = serializer.Deserialize<dynamic>(result);
+                            // ステータス
+                            string status = res["data"]["status"];
+                            System.Console.WriteLine(status);
+                            if (status != "RUNNING") {
+                                // 結果を表示します
+                                System.Console.WriteLine(res["data"]["message"]);
+                                WriteObject("", true);   // ログ消去コマンドで返す値は現時点で無し
+                                break;
+                            }
+                        } else {
+                            // error
+                            string strmsg0 = "NG";
+                            WriteObject(strmsg0, true);
                             break;
                         }
-                    } else {
-                        // error
-                        string strmsg0 = "NG";
-                        WriteObject(strmsg0, true);
                     }
                 } catch (WebException) {
                     string strmsg0 = "NG";

@@ -43,30 +43,31 @@ namespace ZalriLio
             req.Timeout = 5000;
             try
             {
-                Stream oReqStream = req.GetRequestStream();
-            oReqStream.Write(postBytes, 0, postBytes.Length);
+                using (Stream oReqStream = req.GetRequestStream())
+                    oReqStream.Write(postBytes, 0, postBytes.Length);
 
-            HttpWebResponse resp = req.GetResponse() as HttpWebResponse;
-
-            if (resp.StatusCode == HttpStatusCode.OK)
+            using (HttpWebResponse resp = req.GetResponse() as HttpWebResponse)
             {
-                string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
-                var jsSerializer = new JavaScriptSerializer();
-                var dict = jsSerializer.Deserialize<Dictionary<string, dynamic>>(responseString);
+                if (resp.StatusCode == HttpStatusCode.OK)
+                {
+                    string responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                    var jsSerializer = new JavaScriptSerializer();
+                    var dict = jsSerializer.Deserialize<Dictionary<string, dynamic>>(responseString);
 
-                oauth2 o2 = new oauth2();
-                o2.access_token = dict["access_token"];
-                o2.token_type = dict["token_type"];
-                o2.expires_in = dict["expires_in"];
-                o2.scope = dict["scope"];
+                    oauth2 o2 = new oauth2();
+                    o2.access_token = dict["access_token"];
+                    o2.token_type = dict["token_type"];
+                    o2.expires_in = dict["expires_in"];
+                    o2.scope = dict["scope"];
 
-                WriteObject(o2, true);
+                    WriteObject(o2, true);
 
-            }
-            else
-            {
-                string str_rtn = "NG";
-                WriteObject(str_rtn, true);
+                }
+                else
+                {
+                    string str_rtn = "NG";
+                    WriteObject(str_rtn, true);
+                }
             }
             }
             catch (WebException e)

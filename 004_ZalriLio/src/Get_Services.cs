@@ -31,21 +31,23 @@ namespace ZalriLio
 
             try
             {
-                HttpWebResponse webResponse = request.GetResponse() as HttpWebResponse;
-                if (webResponse.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse webResponse = request.GetResponse() as HttpWebResponse)
                 {
-                    //Deserialize JSON data
-                    StreamReader sr = new StreamReader(webResponse.GetResponseStream());
-                    string Text = sr.ReadToEnd();
-                    JavaScriptSerializer jss = new JavaScriptSerializer();
-                    Dictionary<string, object> data = jss.Deserialize<Dictionary<string, object>>(Text);
-                    Console.WriteLine(Text);
-                    WriteObject(data, true);
-                }
-                else
-                {
-                    string tmpas = "NG";
-                    WriteObject(tmpas, true);
+                    if (webResponse.StatusCode == HttpStatusCode.OK)
+                    {
+                        //Deserialize JSON data
+                        StreamReader sr = new StreamReader(webResponse.GetResponseStream());
+                        string Text = sr.ReadToEnd();
+                        JavaScriptSerializer jss = new JavaScriptSerializer();
+                        Dictionary<string, object> data = jss.Deserialize<Dictionary<string, object>>(Text);
+                        Console.WriteLine(Text);
+                        WriteObject(data, true);
+                    }
+                    else
+                    {
+                        string tmpas = "NG";
+                        WriteObject(tmpas, true);
+                    }
                 }
             }
             catch (WebException ex)

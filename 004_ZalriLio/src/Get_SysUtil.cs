@@ -45,23 +45,23 @@ namespace ZalriLio
 
             try
             {
-                HttpWebResponse response;
-                response = request.GetResponse() as HttpWebResponse;
-
-                if (response.StatusCode == HttpStatusCode.Accepted)
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 {
-                    string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    var js = new JavaScriptSerializer();
-                    dynamic y = js.Deserialize<dynamic>(content);
-                    locationURI = y["data"]["location"];
-                    resultURI = y["data"]["resultURL"][0];
+                    if (response.StatusCode == HttpStatusCode.Accepted)
+                    {
+                        string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                        var js = new JavaScriptSerializer();
+                        dynamic y = js.Deserialize<dynamic>(content);
+                        locationURI = y["data"]["location"];
+                        resultURI = y["data"]["resultURL"][0];
 
-                }
-                else
-                {
-                    string returnStr = "NG";
-                    WriteObject(returnStr, true);
-                    return;
+                    }
+                    else
+                    {
+                        string returnStr = "NG";
+                        WriteObject(returnStr, true);
+                        return;
+                    }
                 }
             }
             catch (WebException ex)
@@ -80,19 +80,24 @@ namespace ZalriLio
                 request2.Timeout = 5000;
 
                 try {
-                    HttpWebResponse response;
-                    response = request2.GetResponse() as HttpWebResponse;
-
-                    if (response.StatusCode == HttpStatusCode.OK) {
-                        string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                        var js = new JavaScriptSerializer();
-                        dynamic y = js.Deserialize<dynamic>(content);
-                        status1 = y["data"]["status"];
-                    }
-                    else {
-                        string returnStr = "NG";
-                        WriteObject(returnStr,true);
-                        return;
+                    using (HttpWebResponse response = request2.GetResponse() as HttpWebResponse)
+                    {
+                        if (response.StatusCode == HttpStatusCode.OK) {
+                            string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                            var js = new JavaScriptSerializer();
+                            dynamic y = js.Deserialize<dynamic>(content);
+                            status1 = y["data"]["status"];
+                            if (status1 != "FINISHED" && status1 != "RUNNING") {
+                                string returnStr = "NG";
+                                WriteObject(returnStr,true);
+                                return;
+                            }
+                        }
+                        else {
+                            string returnStr = "NG";
+                            WriteObject(returnStr,true);
+                            return;
+                        }
                     }
                 }
                 catch (WebException ex) {
@@ -113,25 +118,25 @@ namespace ZalriLio
 
             try
             {
-                HttpWebResponse response;
-                response = request3.GetResponse() as HttpWebResponse;
-
-                if (response.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse response = request3.GetResponse() as HttpWebResponse)
                 {
-                    string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    if (response.StatusCode == HttpStatusCode.OK)
+                    {
+                        string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
-                    // output file
-                    string install_dir = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
-                    string outputfile = string.Format("exports\\SysUtil_{0}.txt", HostOID);
-                    File.WriteAllText(Path.Combine(install_dir,outputfile), content);
+                        // output file
+                        string install_dir = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
+                        string outputfile = string.Format("exports\\SysUtil_{0}.txt", HostOID);
+                        File.WriteAllText(Path.Combine(install_dir,outputfile), content);
 
-                    WriteObject(content,true);
+                        WriteObject(content,true);
 
-                }
-                else
-                {
-                    string returnStr = "NG";
-                    WriteObject(returnStr,true);
+                    }
+                    else
+                    {
+                        string returnStr = "NG";
+                        WriteObject(returnStr,true);
+                    }
                 }
             }
             catch (WebException ex)
@@ -140,6 +145,12 @@ namespace ZalriLio
                 string returnStr = "NG";
                 WriteObject(returnStr,true);
                 return;
+            }
+            catch (Exception)
+            {
+                // the export file could not be written
+                string returnStr = "NG";
+                WriteObject(returnStr,true);
             }
         }
     }

@@ -78,17 +78,18 @@ namespace ZalriLio
                 request.ContentLength = data.Length;
                 request.Timeout = 3000;
 
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(data, 0, data.Length);
-                HttpWebResponse response2 = request.GetResponse() as HttpWebResponse;
-
-                if (response2.StatusCode == HttpStatusCode.OK)
+                using (Stream requestStream = request.GetRequestStream())
+                    requestStream.Write(data, 0, data.Length);
+                using (HttpWebResponse response2 = request.GetResponse() as HttpWebResponse)
                 {
-                    StreamReader sr = new StreamReader(response2.GetResponseStream());
-                    string Text = sr.ReadToEnd();
-                    JavaScriptSerializer jss = new JavaScriptSerializer();
-                    Dictionary<string, object> tmpdata = jss.Deserialize<Dictionary<string, object>>(Text);
-                    return (string)tmpdata["access_token"];
+                    if (response2.StatusCode == HttpStatusCode.OK)
+                    {
+                        StreamReader sr = new StreamReader(response2.GetResponseStream());
+                        string Text = sr.ReadToEnd();
+                        JavaScriptSerializer jss = new JavaScriptSerializer();
+                        Dictionary<string, object> tmpdata = jss.Deserialize<Dictionary<string, object>>(Text);
+                        return (string)tmpdata["access_token"];
+                    }
                 }
                 return "";
             }

@@ -16,6 +16,7 @@ namespace SSMServer
         public string Text;      // the export's result, null for a job without a result
         public string Message;
         public int Asked;
+        public bool Failed;      // the host had nothing to export
     }
 
     class Program
@@ -80,7 +81,7 @@ namespace SSMServer
                 {
                     // A job runs until it has been asked about once.
                     job.Asked++;
-                    string status = job.Asked == 1 ? "RUNNING" : "FINISHED";
+                    string status = job.Asked == 1 ? "RUNNING" : job.Failed ? "FAILED" : "FINISHED";
                     Send(resp, 200, Json("data", new Dictionary<string, object> { { "status", status }, { "message", job.Asked == 1 ? "Job is running" : job.Message } }));
                     return;
                 }
@@ -135,8 +136,10 @@ namespace SSMServer
                 }
                 if (req.HttpMethod == "GET" && Array.IndexOf(Exports, what) >= 0)
                 {
-                    // Export: the job collects the host's current text.
-                    string id = NewJob((string)host[what], what + " exported");
+                    // Export: the job collects the host's current text, and fails when the host has none.
+                    bool has = host.ContainsKey(what);
+                    string id = NewJob(has ? (string)host[what] : null, what + (has ? " exported" : " not available"));
+                    jobs[id].Failed = !has;
                     Send(resp, 202, Json("data", new Dictionary<string, object> { { "location", JobURL(id) }, { "resultURL", new[] { JobURL(id) + "/Result" } } }));
                     return;
                 }
@@ -247,9 +250,7 @@ namespace SSMServer
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             resp.StatusCode = code;
-            // No Content-Length: Mono's client frees a connection whose response is read but never
-            // closed (as the callers do) only at the end of a chunked body.
-            resp.KeepAlive = false;
+            resp.ContentLength64 = bytes.Length;
             resp.ContentType = contentType;
             resp.OutputStream.Write(bytes, 0, bytes.Length);
             resp.OutputStream.Close();
