@@ -6,7 +6,7 @@ set -euo pipefail
 dir=$(realpath -m "${1:?usage: stubs/setup.sh <Install_Dir>}")
 here=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$dir/exports"
-cp "$here/../001_InstallMP/Eldeto.DCMS.SSM.xml" "$dir/"
+cp "$here/../InstallMP/Eldeto.DCMS.SSM.xml" "$dir/"
 key='HKEY_LOCAL_MACHINE\Software\EldetoDCMS'
 csharp -e "Microsoft.Win32.Registry.SetValue(@\"$key\", \"Install_Dir\", @\"$dir\");
 Microsoft.Win32.Registry.SetValue(@\"$key\", \"MPFileName\", \"Eldeto.DCMS.SSM.xml\");
