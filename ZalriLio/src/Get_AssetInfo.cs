@@ -25,7 +25,7 @@ namespace ZalriLio
             }
             string AssetInfoURI = "";
             string FinishedURI = "";
-            WebRequest request = WebRequest.Create("http://" + IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/AssetInfo?access_token=" + Token);
+            WebRequest request = WebRequest.Create("http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/AssetInfo?access_token=" + Token);
             request.Method = "GET";
             request.Timeout = 5000;
             try

@@ -50,7 +50,7 @@ namespace ZalriLio
             String resultURL = "";
 
            
-            WebRequest request = WebRequest.Create("http://" + IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BiosCfg?access_token=" + Token);
+            WebRequest request = WebRequest.Create("http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/BiosCfg?access_token=" + Token);
             request.Method = "GET";
             request.Timeout = 5000;
             try

@@ -46,7 +46,7 @@ namespace ZalriLio
             string locationURL = "";
             string resultURL = "";
 
-            WebRequest request = WebRequest.Create("http://" + this.IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BmcCfg?access_token=" + Token);
+            WebRequest request = WebRequest.Create("http://" + this.IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/BmcCfg?access_token=" + Token);
             request.Method = "GET";
             request.Timeout = 5000;
             try

@@ -48,7 +48,7 @@ namespace ZalriLio
             // request to generate and get location and HREF to retrieve result
             string location = "";
             string href = "";
-            WebRequest requestsurl = WebRequest.Create("http://" + IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BmcLog?access_token=" + Token);
+            WebRequest requestsurl = WebRequest.Create("http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/BmcLog?access_token=" + Token);
             requestsurl.Method = "GET";
             requestsurl.Timeout = 5000;
 

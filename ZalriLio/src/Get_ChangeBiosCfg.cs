@@ -59,7 +59,7 @@ namespace ZalriLio
 
             string Token_Path = "";
 
-            string URL = "http://" + IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BiosCfg" + "?access_token=" + Token;
+            string URL = "http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/BiosCfg" + "?access_token=" + Token;
 
             //Setup data to send it over
             String boundary2 = "---------------------------" + DateTime.Now.Ticks.ToString("x"); // boundary String

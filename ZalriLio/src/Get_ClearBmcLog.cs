@@ -31,7 +31,7 @@ namespace ZalriLio {
             // 状態確認URLの取得
             // *指定したHostIDのURLを取得します
             string strjobUrl = "";
-            string poststr = "http://" + IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/BmcLog?access_token=" + Token;
+            string poststr = "http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/BmcLog?access_token=" + Token;
             string postdata = "";
             byte[] param = Encoding.UTF8.GetBytes(postdata);
             WebRequest req = WebRequest.Create(poststr); // リクエスト

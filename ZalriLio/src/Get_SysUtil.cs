@@ -39,7 +39,7 @@ namespace ZalriLio
             string locationURI = "";
             string resultURI = "";;
 
-            WebRequest request = WebRequest.Create(@"http://" + IP + ":8080/SSMWeb/api/Hosts/" + HostOID + "/SysUtil?access_token=" + Token);
+            WebRequest request = WebRequest.Create(@"http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/SysUtil?access_token=" + Token);
             request.Method = "GET";
             request.Timeout = 5000;
 
