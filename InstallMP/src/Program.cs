@@ -36,9 +36,9 @@ namespace InstallMP
             // anything; any other input exits silently.
             if (args.Length == 1)
             {
-                if(args[0].ToString().Equals("install"))
+                if(args[0].Equals("install"))
                     importMP();
-                else if(args[0].ToString().Equals("remove"))
+                else if(args[0].Equals("remove"))
                     removeMP();
  
             }

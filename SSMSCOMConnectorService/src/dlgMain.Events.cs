@@ -65,9 +65,8 @@ namespace SSM_SCOM_Connector_Service
                         return -1;
                 }
             }
-            catch (System.Net.WebException ex)
+            catch (System.Net.WebException)
             {
-                var resp = ex.Response;
 
                 return -1;
             }
@@ -101,7 +100,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch (Exception ex)
             {
-                GALNOVIK.writeResultToFile("http "+ex.Message.ToString(), true);
+                GALNOVIK.writeResultToFile("http "+ex.Message, true);
                 return -1;
             }
 

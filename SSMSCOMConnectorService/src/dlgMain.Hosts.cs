@@ -57,9 +57,8 @@ namespace SSM_SCOM_Connector_Service
                 }
 
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                var response = ex.Response;
                 return false;
             }
 
@@ -125,9 +124,8 @@ namespace SSM_SCOM_Connector_Service
                 }
 
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                var response = ex.Response;
                 return false;
             }
         }

@@ -81,9 +81,8 @@ namespace SSM_SCOM_Connector_Service
                     }
                 }
             }
-            catch (WebException e)
+            catch (WebException)
             {
-                HttpWebResponse response = (HttpWebResponse)e.Response;
                 return -1;
             }
 
@@ -124,7 +123,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch (Exception e)
             {
-                GALNOVIK.writeResultToFile("http " + e.Message.ToString(), true);
+                GALNOVIK.writeResultToFile("http " + e.Message, true);
                 return -1;
             }
         }

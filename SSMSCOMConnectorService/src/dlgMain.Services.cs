@@ -115,7 +115,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch (Exception ex)
             {
-                GALNOVIK.writeResultToFile("http " + ex.Message.ToString(), true);
+                GALNOVIK.writeResultToFile("http " + ex.Message, true);
                 return -1;
             }
         }

@@ -16,14 +16,12 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
 using System.ServiceProcess;
-using System.ComponentModel;
 using System.Configuration.Install;
 using System.Reflection;
 
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.ConnectorFramework;
 using Microsoft.EnterpriseManagement.Common;
-using System.Collections.Generic;
 using System.Linq;
 
 using Microsoft.EnterpriseManagement.Configuration;
@@ -204,8 +202,6 @@ namespace SSM_SCOM_Connector_Service
             foreach (ListViewItem ssmItem in lvSSMBuffer.Items)
             {
                 string v_Ip = ssmItem.SubItems[0].Text;
-                string v_Usr = ssmItem.SubItems[1].Text;
-                string v_Pwd = ssmItem.SubItems[2].Text;
                 string hostcount = ssmItem.SubItems[3].Text;
                 string servicecount = ssmItem.SubItems[4].Text;
 
@@ -345,12 +341,9 @@ namespace SSM_SCOM_Connector_Service
             }
             try
             {
-                EnterpriseManagementGroup emg = m_managementGroup;
                 ManagementPackClass managementPackClass = GetManagementPackClass(classname);
-                IObjectReader<EnterpriseManagementObject> mpObjectReader = emg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(managementPackClass, ObjectQueryOptions.Default);
+                IObjectReader<EnterpriseManagementObject> mpObjectReader = m_managementGroup.EntityObjects.GetObjectReader<EnterpriseManagementObject>(managementPackClass, ObjectQueryOptions.Default);
 
-                List<Guid> idList = new List<Guid>(mpObjectReader.MaxCount);
-                
                 foreach (EnterpriseManagementObject sampleEmo in mpObjectReader)
                 {
                     lvBuffer.Columns.Clear();
@@ -456,7 +449,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch(Exception ex)
             {
-                GALNOVIK.writeResultToFile("UpdateUnreachableHostObject " + ex.Message.ToString(), true);                
+                GALNOVIK.writeResultToFile("UpdateUnreachableHostObject " + ex.Message, true);                
             }
             finally
             {
@@ -489,7 +482,7 @@ namespace SSM_SCOM_Connector_Service
             }
             catch (Exception ex)
             {
-                GALNOVIK.writeResultToFile("UpdateUnreachableServiceObject " + ex.Message.ToString(), true);                
+                GALNOVIK.writeResultToFile("UpdateUnreachableServiceObject " + ex.Message, true);                
             }
             finally
             {

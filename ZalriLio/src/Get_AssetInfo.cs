@@ -51,9 +51,8 @@ namespace ZalriLio
                 }
                 
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errorResponse = ex.Response;
                 string tmpas = "NG";
                 WriteObject(tmpas, true);
                 return;
@@ -91,9 +90,8 @@ namespace ZalriLio
                         }
                     }
                 }
-                catch (WebException ex)
+                catch (WebException)
                 {
-                    WebResponse errorResponse = ex.Response;
                     string tmpas = "NG";
                     WriteObject(tmpas, true);
                     return;
@@ -125,9 +123,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errorResponse = ex.Response;
                 string tmpas = "NG";
                 WriteObject(tmpas, true);
             }

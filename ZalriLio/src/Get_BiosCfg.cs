@@ -78,9 +78,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException we)
+            catch (WebException)
             {
-                var resp2 = we.Response;
                 String returnmsg = "NG";
                 WriteObject(returnmsg, true);
                 return;
@@ -123,9 +122,8 @@ namespace ZalriLio
                         }
                     }
                 }
-                catch (WebException we)
+                catch (WebException)
                 {
-                    var resp2 = we.Response;
                     String returnmsg = "NG";
                     WriteObject(returnmsg, true);
                     return;
@@ -155,9 +153,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException we)
+            catch (WebException)
             {
-                var resp2 = we.Response;
                 String returnmsg = "NG";
                 WriteObject(returnmsg, true);
             }

@@ -71,9 +71,8 @@ namespace ZalriLio
                 }
             }
 
-            catch (WebException exc)
+            catch (WebException)
             {
-                var resp2 = exc.Response;
                 string jStr = "NG";
                 this.WriteObject(jStr, true);
                 return;
@@ -112,9 +111,8 @@ namespace ZalriLio
                     }
                 }
 
-                catch (WebException exc)
+                catch (WebException)
                 {
-                    var resp2 = exc.Response;
                     string jStr = "NG";
                     this.WriteObject(jStr, true);
                     return;
@@ -144,9 +142,8 @@ namespace ZalriLio
                 }
             }
 
-            catch (WebException exc)
+            catch (WebException)
             {
-                var resp2 = exc.Response;
                 string jStr = "NG";
                 this.WriteObject(jStr, true);
             }

@@ -71,8 +71,7 @@ namespace ZalriLio
                         return;
                     }                
                 }
-            } catch (WebException ex) {
-                WebResponse errrsp = ex.Response;
+            } catch (WebException) {
                 string ret = "NG";
                 WriteObject(ret, true);
                 return;
@@ -109,9 +108,8 @@ namespace ZalriLio
                         }
                     }
                 }
-                catch (WebException ex)
+                catch (WebException)
                 {
-                    WebResponse errrsp = ex.Response;
                     string ret = "NG";
                     WriteObject(ret, true);
                     return;
@@ -140,9 +138,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errrsp = ex.Response;
                 string ret = "NG";
                 WriteObject(ret, true);
             }

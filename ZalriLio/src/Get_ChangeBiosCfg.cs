@@ -95,7 +95,6 @@ namespace ZalriLio
                 byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary2 + "--\r\n");
                 requestStream.Write(trailer, 0, trailer.Length);
                 requestStream.Close();
-                requestStream = null;
 
                 using (HttpWebResponse response3 = request.GetResponse() as HttpWebResponse)
                 {

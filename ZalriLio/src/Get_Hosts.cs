@@ -48,9 +48,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errorResponse = ex.Response;
                 string tmpas = "NG";
                 WriteObject(tmpas, true);
             }

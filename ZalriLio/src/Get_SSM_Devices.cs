@@ -54,9 +54,8 @@ namespace ZalriLio
 
             }
             }
-            catch (WebException e)
+            catch (WebException)
             {
-                WebResponse errResp = e.Response;
                 string str_rtn = "NG";
                 WriteObject(str_rtn, true);
 

@@ -50,9 +50,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errorResponse = ex.Response;
                 string tmpas = "NG";
                 WriteObject(tmpas, true);
             }

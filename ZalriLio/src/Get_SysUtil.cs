@@ -37,7 +37,7 @@ namespace ZalriLio
 
 
             string locationURI = "";
-            string resultURI = "";;
+            string resultURI = "";
 
             WebRequest request = WebRequest.Create(@"http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/SysUtil?access_token=" + Token);
             request.Method = "GET";
@@ -64,9 +64,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errorResponse = ex.Response;
                 string returnStr = "NG";
                 WriteObject(returnStr,true);
                 return;
@@ -100,8 +99,7 @@ namespace ZalriLio
                         }
                     }
                 }
-                catch (WebException ex) {
-                    WebResponse errorResponse = ex.Response;
+                catch (WebException) {
                     string returnStr = "NG";
                     WriteObject(returnStr,true);
                     return;
@@ -139,9 +137,8 @@ namespace ZalriLio
                     }
                 }
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                WebResponse errorResponse = ex.Response;
                 string returnStr = "NG";
                 WriteObject(returnStr,true);
                 return;

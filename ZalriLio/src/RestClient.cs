@@ -33,8 +33,7 @@ namespace ZalriLio
 
         protected override void ProcessRecord()
         {
-            var values = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
-            Install_Dir = (string)values;
+            Install_Dir = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
             if (File.Exists(Install_Dir + cfgfile) == true)
             {
                 MemoryStream tmpStm;
@@ -44,7 +43,7 @@ namespace ZalriLio
                 {
                     while (sr.Peek() >= 0)
                     {
-                        string[] pcs = sr.ReadLine().Split(';'); ;
+                        string[] pcs = sr.ReadLine().Split(';');
                         if (ip.Equals(pcs[0]) == true)
                         {
                             IP = pcs[0];
