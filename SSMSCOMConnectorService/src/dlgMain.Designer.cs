@@ -157,8 +157,8 @@ namespace SSM_SCOM_Connector_Service
             this.Name = "dlgMain";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "SSM Servers";
-            this.Load += new EventHandler(this.Form1_Load);
-            this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
+            this.Load += new EventHandler(this.dlgMain_Load);
+            this.FormClosing += new FormClosingEventHandler(this.dlgMain_FormClosing);
             this.SetDebug(false);
             this.ResumeLayout(false);
         }

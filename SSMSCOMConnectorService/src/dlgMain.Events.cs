@@ -82,15 +82,15 @@ namespace SSM_SCOM_Connector_Service
                         var responseString_events = new StreamReader(response_events.GetResponseStream()).ReadToEnd();
                         JavaScriptSerializer serializer_events = new JavaScriptSerializer();
                         Dictionary<string, dynamic> jsonObject_events = serializer_events.Deserialize<Dictionary<string, dynamic>>(responseString_events);
-                        foreach (var d in jsonObject_events["data"])
+                        foreach (var eventData in jsonObject_events["data"])
                         {
                             ListViewItem listviewItem = new ListViewItem(ip + "/" + HostOID);
-                            listviewItem.SubItems.Add(d["EventOID"].ToString());
-                            listviewItem.SubItems.Add(d["TargetOID"].ToString());
-                            listviewItem.SubItems.Add(d["Type"].ToString());
-                            listviewItem.SubItems.Add(d["Severity"].ToString());
-                            listviewItem.SubItems.Add(d["Message"].ToString());
-                            listviewItem.SubItems.Add(d["Time"].ToString());
+                            listviewItem.SubItems.Add(eventData["EventOID"].ToString());
+                            listviewItem.SubItems.Add(eventData["TargetOID"].ToString());
+                            listviewItem.SubItems.Add(eventData["Type"].ToString());
+                            listviewItem.SubItems.Add(eventData["Severity"].ToString());
+                            listviewItem.SubItems.Add(eventData["Message"].ToString());
+                            listviewItem.SubItems.Add(eventData["Time"].ToString());
                             lvEventBuffer.Items.Add(listviewItem);
                         }
                         return jsonObject_events["data"].Count;

@@ -37,11 +37,11 @@ namespace SSM_SCOM_Connector_Service
                 using (Stream requestStream = reqObjToken.GetRequestStream())
                     requestStream.Write(byteData, 0, byteData.Length);
 
-                using (HttpWebResponse WebResponseObjAPI = reqObjToken.GetResponse() as HttpWebResponse)
+                using (HttpWebResponse WebResponseObjToken = reqObjToken.GetResponse() as HttpWebResponse)
                 {
-                    if (WebResponseObjAPI.StatusCode == HttpStatusCode.OK)
+                    if (WebResponseObjToken.StatusCode == HttpStatusCode.OK)
                     {
-                        string resultsLogin = new StreamReader(WebResponseObjAPI.GetResponseStream()).ReadToEnd();
+                        string resultsLogin = new StreamReader(WebResponseObjToken.GetResponseStream()).ReadToEnd();
 
                         System.Web.Script.Serialization.JavaScriptSerializer jss = new System.Web.Script.Serialization.JavaScriptSerializer();
                         Dictionary<string, dynamic> dict = jss.Deserialize<Dictionary<string, dynamic>>(resultsLogin);
@@ -73,46 +73,46 @@ namespace SSM_SCOM_Connector_Service
                 {
                     if (WebResponseObjAPI.StatusCode == HttpStatusCode.OK)
                     {
-                        int inc = 0;
-                        int hstc = 0;
-                        int evtc = 0;
+                        int hostCount = 0;
+                        int serviceCount = 0;
+                        int eventCount = 0;
 
                         string resultsMgmtHosts = new StreamReader(WebResponseObjAPI.GetResponseStream()).ReadToEnd();
 
                         System.Web.Script.Serialization.JavaScriptSerializer jss = new System.Web.Script.Serialization.JavaScriptSerializer();
                         Dictionary<string, dynamic> dict = jss.Deserialize<Dictionary<string, dynamic>>(resultsMgmtHosts);
 
-                        inc = dict["data"].Count;
+                        hostCount = dict["data"].Count;
 
                         //monitoring hosts
                         foreach (var item in dict["data"])
                         {
                             //Add a new row 
-                            ListViewItem ssmitem = new ListViewItem(ip);
+                            ListViewItem hostItem = new ListViewItem(ip);
 
                             //add subitems to the new row
-                            ssmitem.SubItems.Add(item["Status"].ToString());
-                            ssmitem.SubItems.Add(item["Name"].ToString());
-                            ssmitem.SubItems.Add(item["Type"].ToString());
-                            ssmitem.SubItems.Add(item["Address"].ToString());
-                            ssmitem.SubItems.Add(item["LastCheck"].ToString());
-                            ssmitem.SubItems.Add(item["HostOID"].ToString());
-                            ssmitem.SubItems.Add(item["StatusInformation"].ToString());
-                            ssmitem.SubItems.Add(item["StateType"].ToString());
+                            hostItem.SubItems.Add(item["Status"].ToString());
+                            hostItem.SubItems.Add(item["Name"].ToString());
+                            hostItem.SubItems.Add(item["Type"].ToString());
+                            hostItem.SubItems.Add(item["Address"].ToString());
+                            hostItem.SubItems.Add(item["LastCheck"].ToString());
+                            hostItem.SubItems.Add(item["HostOID"].ToString());
+                            hostItem.SubItems.Add(item["StatusInformation"].ToString());
+                            hostItem.SubItems.Add(item["StateType"].ToString());
 
                             //add new row to the listview
-                            lvHostBuffer.Items.Add(ssmitem);
+                            lvHostBuffer.Items.Add(hostItem);
 
                             //----------------------------------------------------
                             // services and events count
                             //----------------------------------------------------
-                            hstc += Get_Services(ip, item["HostOID"].ToString());
-                            evtc += Get_Events(ip, item["HostOID"].ToString());
+                            serviceCount += Get_Services(ip, item["HostOID"].ToString());
+                            eventCount += Get_Events(ip, item["HostOID"].ToString());
                         }
 
                         //set columns on listview
-                        lvSSMBuffer.Items[index].SubItems[3].Text = inc.ToString();
-                        lvSSMBuffer.Items[index].SubItems[4].Text = hstc.ToString();
+                        lvSSMBuffer.Items[index].SubItems[3].Text = hostCount.ToString();
+                        lvSSMBuffer.Items[index].SubItems[4].Text = serviceCount.ToString();
 
                         return true;
 

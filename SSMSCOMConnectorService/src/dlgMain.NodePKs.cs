@@ -107,10 +107,10 @@ namespace SSM_SCOM_Connector_Service
 
                         JavaScriptSerializer serializer = new JavaScriptSerializer();
                         Dictionary<string, dynamic> responsedata = serializer.Deserialize<Dictionary<string, dynamic>>(responseFromServer);
-                        foreach (var dmdata in responsedata["data"])
+                        foreach (var nodePK in responsedata["data"])
                         {
-                            GALNOVIK.writeResultToFile("InsertNodePKObject " + dmdata["LicenseId"].ToString());
-                            InsertNodePKObject(ip, HostOID, dmdata["LicenseId"].ToString(), dmdata["KeyName"].ToString(), dmdata["LastCheck"].ToString(), dmdata["CreationDate"].ToString(), dmdata["ExpirationDate"].ToString(), dmdata["SwVersion"].ToString(), dmdata["InvoiceNum"].ToString());
+                            GALNOVIK.writeResultToFile("InsertNodePKObject " + nodePK["LicenseId"].ToString());
+                            InsertNodePKObject(ip, HostOID, nodePK["LicenseId"].ToString(), nodePK["KeyName"].ToString(), nodePK["LastCheck"].ToString(), nodePK["CreationDate"].ToString(), nodePK["ExpirationDate"].ToString(), nodePK["SwVersion"].ToString(), nodePK["InvoiceNum"].ToString());
                         }
 
                         return responsedata["data"].Count;

@@ -73,41 +73,41 @@ namespace SSM_SCOM_Connector_Service
             }
 
             //GET method for getting the services of the host
-            WebRequest request_GETHosts = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/Hosts/" + HostOID + "/Services?access_token=" + token);
+            WebRequest request_GETServices = WebRequest.Create("http://" + ip + ":8080/SSMWeb/api/Hosts/" + HostOID + "/Services?access_token=" + token);
 
-            request_GETHosts.Method = "GET";
+            request_GETServices.Method = "GET";
 
-            request_GETHosts.Timeout = 5000;
+            request_GETServices.Timeout = 5000;
 
             try
             {
-                using (HttpWebResponse resp_Hosts = request_GETHosts.GetResponse() as HttpWebResponse)
+                using (HttpWebResponse resp_Services = request_GETServices.GetResponse() as HttpWebResponse)
                 {
-                    if (resp_Hosts.StatusCode == HttpStatusCode.OK)
+                    if (resp_Services.StatusCode == HttpStatusCode.OK)
                     {
 
-                        string result_Hosts = new StreamReader(resp_Hosts.GetResponseStream()).ReadToEnd();
+                        string result_Services = new StreamReader(resp_Services.GetResponseStream()).ReadToEnd();
 
-                        JavaScriptSerializer js_Hosts = new JavaScriptSerializer();
+                        JavaScriptSerializer js_Services = new JavaScriptSerializer();
 
-                        Dictionary<string, dynamic> table_Hosts = js_Hosts.Deserialize<Dictionary<string, dynamic>>(result_Hosts);
+                        Dictionary<string, dynamic> table_Services = js_Services.Deserialize<Dictionary<string, dynamic>>(result_Services);
 
-                        foreach (var size in table_Hosts["data"])
+                        foreach (var service in table_Services["data"])
                         {
                             ListViewItem item = new ListViewItem(ip);
-                            item.SubItems.Add(size["Status"].ToString());
-                            item.SubItems.Add(size["ServiceName"].ToString());
-                            item.SubItems.Add(size["HostName"].ToString());
-                            item.SubItems.Add(size["LastCheck"].ToString());
-                            item.SubItems.Add(size["ServiceOID"].ToString());
-                            item.SubItems.Add(size["StatusInformation"].ToString());    //StatusInformation
-                            item.SubItems.Add(size["StateType"].ToString());    //StateType
-                            item.SubItems.Add(size["HostOID"].ToString());  //HostOID
-                            item.SubItems.Add(size["HostAddress"].ToString());  //HostAddress
+                            item.SubItems.Add(service["Status"].ToString());
+                            item.SubItems.Add(service["ServiceName"].ToString());
+                            item.SubItems.Add(service["HostName"].ToString());
+                            item.SubItems.Add(service["LastCheck"].ToString());
+                            item.SubItems.Add(service["ServiceOID"].ToString());
+                            item.SubItems.Add(service["StatusInformation"].ToString());    //StatusInformation
+                            item.SubItems.Add(service["StateType"].ToString());    //StateType
+                            item.SubItems.Add(service["HostOID"].ToString());  //HostOID
+                            item.SubItems.Add(service["HostAddress"].ToString());  //HostAddress
                             lvServiceBuffer.Items.Add(item);
                         }
 
-                        return table_Hosts["data"].Count;
+                        return table_Services["data"].Count;
                     }
                     else
                         return -1;

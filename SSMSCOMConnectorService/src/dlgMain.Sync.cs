@@ -167,7 +167,7 @@ namespace SSM_SCOM_Connector_Service
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void dlgMain_Load(object sender, EventArgs e)
         {
             Application.DoEvents();
             initData();
@@ -186,9 +186,9 @@ namespace SSM_SCOM_Connector_Service
             if (!FoundExistingItem(lvSCOMdmsBuffer, "Name", System.Net.Dns.GetHostEntry("LocalHost").HostName))
             {
                 ListClassObjects("Microsoft.Windows.Computer", ref SCOMComputersBuffer);
-                foreach (ListViewItem sttItem in SCOMComputersBuffer.Items)
+                foreach (ListViewItem computerItem in SCOMComputersBuffer.Items)
                 {
-                    if (sttItem.Text.NotEquals(System.Net.Dns.GetHostEntry("LocalHost").HostName))
+                    if (computerItem.Text.NotEquals(System.Net.Dns.GetHostEntry("LocalHost").HostName))
                     {
                         GALNOVIK.writeResultToFile("Computer " + System.Net.Dns.GetHostEntry("LocalHost").HostName + " not found",true);
                         continue;
@@ -229,18 +229,18 @@ namespace SSM_SCOM_Connector_Service
                     string v_Status = hostItem.SubItems[1].Text;
                     string v_LastCheck = hostItem.SubItems[5].Text;
                     string v_HostOID = hostItem.SubItems[6].Text;
-                    string v_HostStatus = hostItem.SubItems[7].Text;
-                    string v_HostStateType = hostItem.SubItems[8].Text;
+                    string v_StatusInformation = hostItem.SubItems[7].Text;
+                    string v_StateType = hostItem.SubItems[8].Text;
                     if (FoundExistingItem(lvSCOMhostBuffer,"HostOID", v_HostOID))
                     {
                         GALNOVIK.writeResultToFile("UpdateHostObject " + v_HostOID,true);					
-                        UpdateHostObject(v_Ip, v_Hostname, v_Type, v_Address, v_Status,v_LastCheck, v_HostOID, v_HostStatus, v_HostStateType);
+                        UpdateHostObject(v_Ip, v_Hostname, v_Type, v_Address, v_Status,v_LastCheck, v_HostOID, v_StatusInformation, v_StateType);
 						Get_NodePK(v_Ip, v_HostOID);						
                     }
                     else
                     {
                         GALNOVIK.writeResultToFile("InsertHostObject " + v_HostOID,true);
-                        InsertHostObject(v_Ip, v_Hostname, v_Type, v_Address, v_Status, v_LastCheck, v_HostOID, v_HostStatus, v_HostStateType);
+                        InsertHostObject(v_Ip, v_Hostname, v_Type, v_Address, v_Status, v_LastCheck, v_HostOID, v_StatusInformation, v_StateType);
 						Get_NodePK(v_Ip, v_HostOID);
                     }                    
                 }
@@ -288,7 +288,7 @@ namespace SSM_SCOM_Connector_Service
             }            
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void dlgMain_FormClosing(object sender, FormClosingEventArgs e)
         {
             FileStream fs = new FileStream(Install_Dir+cfgfile, FileMode.Create,
                 FileAccess.Write, FileShare.ReadWrite);
