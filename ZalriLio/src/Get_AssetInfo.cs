@@ -24,7 +24,7 @@ namespace ZalriLio
                 return;
             }
             string AssetInfoURI = "";
-            string FinishedURI = "";
+            string LocationURI = "";
             WebRequest request = WebRequest.Create("http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/AssetInfo?access_token=" + Token);
             request.Method = "GET";
             request.Timeout = 5000;
@@ -39,7 +39,7 @@ namespace ZalriLio
                         string Text = sr.ReadToEnd();
                         JavaScriptSerializer jss = new JavaScriptSerializer();
                         dynamic data = jss.Deserialize<dynamic>(Text);
-                        FinishedURI = data["data"]["location"];
+                        LocationURI = data["data"]["location"];
                         AssetInfoURI = data["data"]["resultURL"][0];
                     }
                     else
@@ -60,7 +60,7 @@ namespace ZalriLio
             string Status_Value = "";
             while (Status_Value!="FINISHED")
             {
-                WebRequest request2 = WebRequest.Create(FinishedURI + "?access_token=" + Token);
+                WebRequest request2 = WebRequest.Create(LocationURI + "?access_token=" + Token);
                 request2.Method = "GET";
                 request2.Timeout = 5000;
                 try

@@ -17,16 +17,16 @@ namespace ZalriLio
         {
             string filename = "";
 
-            dlgExportBmcCfg d = new dlgExportBmcCfg();
+            dlgExportBmcCfg dlg = new dlgExportBmcCfg();
             string Install_Dir = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\EldetoDCMS", "Install_Dir", "NA");
             string init_filename = String.Format("BmcCfg_{0}.txt", HostOID);
             string init_path = Path.Combine(Install_Dir, @"exports\");
             init_filename = Path.Combine(init_path, init_filename);
-            d.Filename = init_filename;
-            d.Path = init_path;
-            if (d.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            dlg.Filename = init_filename;
+            dlg.Path = init_path;
+            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                filename = d.Filename;
+                filename = dlg.Filename;
             }
             else
             {

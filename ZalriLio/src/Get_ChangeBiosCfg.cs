@@ -57,7 +57,7 @@ namespace ZalriLio
             }
 
 
-            string Token_Path = "";
+            string Location = "";
 
             string URL = "http://" + IP + ":" + Port + "/SSMWeb/api/Hosts/" + HostOID + "/BiosCfg" + "?access_token=" + Token;
 
@@ -103,7 +103,7 @@ namespace ZalriLio
                         string result1 = new StreamReader(response3.GetResponseStream()).ReadToEnd();
                         var serializer = new JavaScriptSerializer();
                         dynamic dynObj = serializer.Deserialize<object>(result1);
-                        Token_Path = dynObj["data"]["location"];
+                        Location = dynObj["data"]["location"];
                     }
                     else
                     {
@@ -125,7 +125,7 @@ namespace ZalriLio
                 
                 System.Threading.Thread.Sleep(2000);
 
-                WebRequest request2 = WebRequest.Create(Token_Path + "?access_token=" + Token);
+                WebRequest request2 = WebRequest.Create(Location + "?access_token=" + Token);
                 request2.Method = "GET";
                 request2.Timeout = 5000;
 

@@ -36,14 +36,14 @@ namespace ZalriLio
             mylist.Clear();
             while (file2.Peek() >= 0)
             {
-                    String[] xtmpary = (file2.ReadLine()).Split(';');
+                    String[] fields = (file2.ReadLine()).Split(';');
 
-                    SSM_Device tsm = new SSM_Device();
-                    tsm.IP = xtmpary[0];
-                    tsm.User = xtmpary[1];
-                    tsm.Password = xtmpary[2];
+                    SSM_Device device = new SSM_Device();
+                    device.IP = fields[0];
+                    device.User = fields[1];
+                    device.Password = fields[2];
 
-                    mylist.Add(tsm);
+                    mylist.Add(device);
             }
                 }
                 finally

@@ -51,9 +51,9 @@ namespace ZalriLio
                     {
                         string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
                         var js = new JavaScriptSerializer();
-                        dynamic y = js.Deserialize<dynamic>(content);
-                        locationURI = y["data"]["location"];
-                        resultURI = y["data"]["resultURL"][0];
+                        dynamic json = js.Deserialize<dynamic>(content);
+                        locationURI = json["data"]["location"];
+                        resultURI = json["data"]["resultURL"][0];
 
                     }
                     else
@@ -84,8 +84,8 @@ namespace ZalriLio
                         if (response.StatusCode == HttpStatusCode.OK) {
                             string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
                             var js = new JavaScriptSerializer();
-                            dynamic y = js.Deserialize<dynamic>(content);
-                            status1 = y["data"]["status"];
+                            dynamic json = js.Deserialize<dynamic>(content);
+                            status1 = json["data"]["status"];
                             if (status1 != "FINISHED" && status1 != "RUNNING") {
                                 string returnStr = "NG";
                                 WriteObject(returnStr,true);
