@@ -178,7 +178,7 @@ namespace SSM_SCOM_Connector_Service
 			GALNOVIK.writeResultToFile("", false);
             foreach (ListViewItem eventItem in lvEventBuffer.Items)
             {
-                string message = eventItem.SubItems[5].Text.Replace("\r\n", Environment.NewLine).Replace("\r", Environment.NewLine).Replace("\n", Environment.NewLine).Replace(Environment.NewLine, Environment.NewLine);
+                string message = eventItem.SubItems[5].Text.Replace("\r\n", Environment.NewLine).Replace("\r", Environment.NewLine).Replace("\n", Environment.NewLine);
                 GALNOVIK.RaiseEvent(eventItem.SubItems[0].Text, eventItem.SubItems[1].Text, eventItem.SubItems[2].Text, eventItem.SubItems[3].Text, eventItem.SubItems[4].Text, message, eventItem.SubItems[6].Text);
             }
             ListView SCOMComputersBuffer = new ListView();
@@ -405,7 +405,7 @@ namespace SSM_SCOM_Connector_Service
                     {
                         GALNOVIK.RaiseSsmStatusEvent(ip, "DOWN");                        
                     }
-                    if (!emo[ssmClass, "HostCount"].Value.ToString().NotEquals(hostcount) && !emo[ssmClass, "ServiceCount"].Value.ToString().NotEquals(servicecount))
+                    if (emo[ssmClass, "HostCount"].Value.ToString().Equals(hostcount) && emo[ssmClass, "ServiceCount"].Value.ToString().Equals(servicecount))
                     {
                         break;
                     }
